@@ -8,7 +8,7 @@ using Dravodor.JalmeZo.ApplicationServer.Converters;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.FullDataIndex;
 using Dravodor.JalmeZo.ApplicationServer.ObjectDataManagment;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Transactions;
-using DS = Dravodor.JalmeZo.ApplicationServer.DatabaseSchema;
+using DS = Dravodor.JalmeZo.DataServices;
 using Dravodor.TemplateLibrary;
 using StringList = System.Collections.Generic.IList<string>;
 using UserTags = System.Collections.Generic.IEnumerable<Dravodor.JalmeZo.ApplicationServer.ObjectDataManagment.UserPropertyTag>;
@@ -85,7 +85,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle {
 				StringBuilder dataTypeRequests = new StringBuilder();
 				// The ID list is built from the dictionary values, so an OID repeated in the input
 				// appears once in the query.
-				IList<int> preparedObjectIDs = objectIDs.GetValueArray();
+				int[] preparedObjectIDs = objectIDs.GetValueArray();
 
 				_AppendInts(dataTypeRequests, preparedObjectIDs);
 
@@ -552,7 +552,7 @@ INSERT INTO BLOB_DATA(OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE, ID) (SELECT {0}
 
 					// @strTags is bound as a parameter here, while @strOIDs below is replaced
 					// textually.
-					this.AddTagsParameter(command, "@strTags", containerTags);
+					AddTagsParameter(command, "@strTags", containerTags);
 				}
 
 				command.CommandText = command.CommandText.Replace("@strOIDs", this._IntsToString(objectOIDIDs));

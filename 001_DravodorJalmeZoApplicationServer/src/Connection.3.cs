@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.Data;
 using System.Text;
 
-using DS;
-using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.PA;
+using Dravodor.JalmeZo.DataServices;
+using DS = Dravodor.JalmeZo.DataServices;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.RDB.QueryBuilder;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.RDB.Schema;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle.Schema;
-using Dravodor.JalmeZo.ApplicationServer.Interfaces;
 
 using Dravodor.TemplateLibrary;
 using Oracle.DataAccess.Client;
@@ -465,7 +464,7 @@ AND
                 else
                 {
                     command.CommandText = queryBuilder.GetObjectsInContainers();
-                    this.AddTagsParameter(command, "@strTags", containerPropertyTags);
+                    AddTagsParameter(command, "@strTags", containerPropertyTags);
                 }
 
                 PrepareCommand(command);
@@ -516,7 +515,7 @@ AND
                 else
                 {
                     command.CommandText = queryBuilder.GetObjectsInContainersCount();
-                    this.AddTagsParameter(command, "@strTags", containerPropertyTags);
+                    AddTagsParameter(command, "@strTags", containerPropertyTags);
                 }
 
                 PrepareCommand(command);
@@ -586,7 +585,7 @@ AND
                 // resolve parents OIDs
                 command.CommandText = command.CommandText.Replace("@strOIDs", this._IntsToString(this.GetOIDIDs(parentObjectOIDs)));
                 // set container tags
-                this.AddTagsParameter(command, "@strTags", containerTags);
+                AddTagsParameter(command, "@strTags", containerTags);
 
 
                 PrepareCommand(command);
@@ -790,7 +789,7 @@ AND
                 // resolve OIDs
                 command.CommandText = command.CommandText.Replace("@strOIDs", this._IntsToString(this.GetOIDIDs(objectOIDs)));
                 // set container tags
-                this.AddTagsParameter(command, "@strTags", containerTags);
+                AddTagsParameter(command, "@strTags", containerTags);
 
                 PrepareCommand(command);
                 using (OracleDataReader reader = command.ExecuteReader())

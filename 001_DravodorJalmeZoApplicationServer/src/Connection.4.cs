@@ -5,12 +5,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-using CTSADBSRVLib;
 
 using Dravodor.JalmeZo.ApplicationServer.Converters;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.RDB.QueryBuilder;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Transactions;
-using Dravodor.JalmeZo.ApplicationServer.Interfaces.Extensions;
 using Dravodor.JalmeZo.ApplicationServer.ObjectDataManagment;
 using Dravodor.JalmeZo.ThreadManagement;
 
@@ -281,7 +279,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
 					}
 				}
 
-				this.DisposeCommandParameters(command);
+				DisposeCommandParameters(command);
 
 				// Remove duplicates if any
 				var removeDuplicatesSet = new Dictionary<int, object>();

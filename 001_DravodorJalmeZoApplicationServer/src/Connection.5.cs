@@ -4,21 +4,12 @@ using System.Text;
 using System.Data;
 using Dravodor.TemplateLibrary;
 using Dravodor.JalmeZo.ThreadManagement;
-using Dravodor.JalmeZo.ApplicationServer.Interfaces;
 using Dravodor.JalmeZo.ApplicationServer.ObjectDataManagment;
-using Dravodor.JalmeZo.ApplicationServer.Diagnostics;
-using Dravodor.JalmeZo.ApplicationServer.WellKnownProperties;
-using Dravodor.JalmeZo.ApplicationServer.SubsystemAccess;
-using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.ObjectProperties;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Transactions;
-using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.ClusterMember;
-using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Versions;
-using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.FolderContent;
-using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.CallObject;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.FullDataIndex;
 using Dravodor.JalmeZo.ApplicationServer.Converters;
 using OID = Dravodor.JalmeZo.ApplicationServer.Converters.OID;
-using Variant = Dravodor.JalmeZo.ApplicationServer.Converters.Variant;
+using DS = Dravodor.JalmeZo.DataServices;
 using PropertyTag = Dravodor.JalmeZo.ApplicationServer.Converters.PropertyTag;
 
 namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle

@@ -10,7 +10,6 @@ using DS = Dravodor.JalmeZo.DataServices;
 using OID = Dravodor.JalmeZo.ApplicationServer.Converters.OID;
 using PropertyTag = Dravodor.JalmeZo.ApplicationServer.Converters.PropertyTag;
 using StreamCopy = Dravodor.JalmeZo.ApplicationServer.Converters.StreamCopy;
-using Exceptions = Dravodor.JalmeZo.Exceptions;
 using Dravodor.JalmeZo.ApplicationServer.ObjectDataManagment;
 
 namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle

@@ -4,21 +4,17 @@ using System.Data.Common;
 using System.Linq;
 using System.Text;
 
-using DS;
-using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.ImportedMetadataFileUtils;
-using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.ImportedMetadataFileUtils.Model;
+using Dravodor.JalmeZo.DataServices;
 using Dravodor.JalmeZo.ApplicationServer.ObjectDataManagment;
-using Dravodor.JalmeZo.ApplicationServer.ProcedureArguments;
 
 using Oracle.DataAccess.Client;
 
-using OracleQueryBuilder;
 using Dravodor.JalmeZo.ApplicationServer.Converters;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.FullDataIndex;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Transactions;
 
-using OID = DS.OID;
+using OID = Dravodor.JalmeZo.DataServices.OID;
 using PropertyTag = Dravodor.JalmeZo.ApplicationServer.Converters.PropertyTag;
 
 namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle

@@ -6,10 +6,6 @@ using System.Text;
 using System.Data;
 
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider;
-using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.ContainerManagment;
-using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Locking;
-using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Managment;
-using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.OptimisticLocking;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Transactions;
 using Dravodor.JalmeZo.ApplicationServer.ObjectDataManagment;
 using Dravodor.TemplateLibrary;
@@ -19,7 +15,7 @@ using System.IO;
 using Oracle.DataAccess.Types;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.FullDataIndex;
 using System.Globalization;
-using DS = global::FSEDTO;
+using DS = Dravodor.JalmeZo.DataServices;
 namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
 {
     internal partial class Connection : IConnection

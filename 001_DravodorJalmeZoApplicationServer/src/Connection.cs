@@ -10,10 +10,7 @@ using Dravodor.JalmeZo.ApplicationServer.Converters;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.FullDataIndex;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle.Schema;
-using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.PropertyParsing;
 using Dravodor.JalmeZo.ApplicationServer.ObjectDataManagment;
-using Dravodor.JalmeZo.ApplicationServer.Structure;
-using Dravodor.JalmeZo.ApplicationServer.Tools;
 using Dravodor.JalmeZo.ThreadManagement;
 
 using Dravodor.TemplateLibrary;

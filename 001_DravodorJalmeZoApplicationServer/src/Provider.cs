@@ -2,7 +2,7 @@ using System;
 using System.Diagnostics;
 
 namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle {
-	using Core;
+	using DS = Dravodor.JalmeZo.DataServices;
 	using Schema;
 	using ObjectDataManagment.Searching;
 

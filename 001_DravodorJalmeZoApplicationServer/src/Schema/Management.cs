@@ -9,7 +9,6 @@ using Oracle.DataAccess.Types;
 
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.RDB;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.RDB.Schema;
-using Dravodor.JalmeZo.ApplicationServer.Interfaces;
 
 // ReSharper disable InconsistentNaming
 namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle.Schema

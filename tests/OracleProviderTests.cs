@@ -8,7 +8,6 @@ using Xunit;
 
 namespace Backend.Tests
 {
-    [Collection("Trace")]
     public class OracleProviderTests
     {
         internal const string ConnectionString = "User Id=jalmezo;Password=secret;Data Source=localhost/XE";

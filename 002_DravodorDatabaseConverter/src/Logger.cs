@@ -31,6 +31,14 @@ namespace Dravodor.DatabaseConverter
             _Log.WriteLine(pfxm + msg);
         }
 
+        /// <summary>
+        /// Formats a file and function name into a Russian message and passes it to Log.
+        /// </summary>
+        public void Log(string fileName, string functionName)
+        {
+            this.Log(string.Format("Обработка файла '{0}' в функции {1}", fileName, functionName));
+        }
+
         protected override void Dispose(bool disposing)
         {
             if (disposing)

@@ -1,11 +1,9 @@
 using System;
 using System.Windows.Forms;
 using Dravodor.JalmeZo;
-using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.PrimaryTables;
 using Dravodor.FUIS.ActionProgress;
 using Dravodor.FUIS.Wizard;
 using Dravodor.FUIS.Wizard.Blocks;
-using Dravodor.FUIS.Wizard.Form;
 
 
 namespace Dravodor.DatabaseConverter.Pages.Load

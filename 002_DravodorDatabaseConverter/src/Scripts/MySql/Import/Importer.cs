@@ -1,6 +1,5 @@
 #region Using Directives
 
-using Dravodor.DatabaseConverter.Scripts.MySql.Import.Properties;
 using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.MySQL.Schema;
 using Dravodor.FUIS.ActionProgress;
 using MySql.Data.MySqlClient;

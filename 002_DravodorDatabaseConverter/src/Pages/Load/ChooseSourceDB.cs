@@ -1,0 +1,16 @@
+namespace Dravodor.DatabaseConverter.Pages.Load
+{
+    using System.ComponentModel;
+
+    /// <summary>
+    /// Chooses the type and the connection string of the database the folder is loaded into.
+    /// </summary>
+    [Browsable(false), ToolboxItem(false)]
+    public class ChooseSourceDB : Upload.ChooseSourceDB
+    {
+        public string DestinationConnectionString
+        {
+            get { return SourceConnectionString; }
+        }
+    }
+}

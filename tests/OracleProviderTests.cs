@@ -28,9 +28,33 @@ namespace Backend.Tests
                 }
                 var text = trace.Text;
                 Assert.Contains("JalmeZo.GetSchemaVersion", text);
+                // The stored hash differs (the stand-in returns none), so the schema scripts run, in order.
+                var tables = text.IndexOf("CREATE TABLE OBJECTS");
+                Assert.True(tables >= 0 && tables < text.IndexOf("CREATE OR REPLACE PACKAGE JalmeZo"));
+                Assert.Matches("RETURN '[0-9A-F]{40}';", text);
                 Assert.Contains("select count(*) from user_tables where table_name = 'DUROID'", text);
                 Assert.Contains("BEGIN JalmeZo.Validate; END;", text);
                 Assert.Contains("OracleConnection.ClearAllPools", text);
+            }
+        }
+
+        [Fact]
+        public void FullDataIndexSettingCreatesTheFullTextIndex()
+        {
+            Settings.FullDataIndexEnabled = true;
+            try
+            {
+                using (var trace = new TraceCapture())
+                using (var provider = new Provider(ConnectionString, false))
+                {
+                    Assert.True(provider.Features.FullDataIndex.Supported);
+                    Assert.Contains("INDEXTYPE IS CTXSYS.CONTEXT", trace.Text);
+                    Assert.Contains("CTX_DDL.SYNC_INDEX", trace.Text);
+                }
+            }
+            finally
+            {
+                Settings.FullDataIndexEnabled = false;
             }
         }
 

@@ -208,11 +208,10 @@ namespace Dravodor.JalmeZo.DataServices
     }
 
     /// <summary>
-    /// Sort order: a plain ORDER BY list, or none.
+    /// A sort order; the provider's queries keep their own.
     /// </summary>
     [Serializable]
     public struct SortOrderSet
     {
-        public string OrderBy;
     }
 }

@@ -30,7 +30,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.RDB.Schema
         /// <summary>
         /// The scripts an operation's All() runs, in this order.
         /// </summary>
-        private static readonly string[] _AllScripts = { "Tables.sql", "Sequences.sql", "Package.sql" };
+        private static readonly string[] _AllScripts = { "Tables.sql", "Package.sql" };
 
         /// <summary>
         /// The text of the provider's script of that name, or an empty string when there is none.

@@ -1,6 +1,6 @@
 // Stand-in for the JalmeZo application server's RDB.QueryBuilder: TableQuery composes a provider's
 // own SQL pieces (IQueryBuilderSite). The host's restriction language is kept plain: a restriction
-// is an SQL condition and a sort order an ORDER BY list.
+// is an SQL condition on the candidate object (alias O); the pieces keep their own order.
 using System.Collections.Generic;
 
 using DS = Dravodor.JalmeZo.DataServices;
@@ -36,13 +36,12 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.RDB.QueryBuilder
 
     /// <summary>
     /// Builds a query from the site's pieces. In a piece, @strRestriction becomes the restriction
-    /// (or 1 = 1), @strOrderBy the ORDER BY clause (or nothing) and @strUserID the current user's
-    /// ID; @strOIDs and @strTags are left for the caller.
+    /// (or 1 = 1) and @strUserID the current user's ID; @strOIDs and @strTags are left for the
+    /// caller.
     /// </summary>
     public class TableQuery
     {
         private readonly DS.TableRestriction _Restriction;
-        private readonly DS.SortOrderSet _Sort;
         private readonly string _UserOID;
         private readonly IQueryBuilderSite _Site;
         private readonly Dictionary<string, long> _UserOIDToUserID = new Dictionary<string, long>();
@@ -50,7 +49,6 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.RDB.QueryBuilder
         public TableQuery(DS.TableRestriction restriction, DS.SortOrderSet sort, DS.OID userOID, IQueryBuilderSite site)
         {
             _Restriction = restriction;
-            _Sort = sort;
             _UserOID = userOID.ToStringRepresentation();
             _Site = site;
             _UserOIDToUserID[_UserOID] = -1;
@@ -67,10 +65,8 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.RDB.QueryBuilder
         private string _Compose(string piece)
         {
             var restriction = _Restriction == null || string.IsNullOrEmpty(_Restriction.Condition) ? "1 = 1" : _Restriction.Condition;
-            var orderBy = string.IsNullOrEmpty(_Sort.OrderBy) ? string.Empty : " ORDER BY " + _Sort.OrderBy + _Site.OrderByAdditionalClauseStatement;
             return piece
                 .Replace("@strRestriction", restriction)
-                .Replace("@strOrderBy", orderBy)
                 .Replace("@strUserID", _UserOIDToUserID[_UserOID].ToString());
         }
 

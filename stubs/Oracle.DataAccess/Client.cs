@@ -160,11 +160,13 @@ namespace Oracle.DataAccess.Client
             var bytes = value as byte[];
             if (bytes != null)
                 return "0x" + BitConverter.ToString(bytes).Replace("-", string.Empty);
+            var chars = value as char[];
+            if (chars != null)
+                return new string(chars);
             var array = value as Array;
             if (array != null)
                 return "[" + string.Join(", ", array.Cast<object>().Select(_Format)) + "]";
-            var chars = value as char[];
-            return chars != null ? new string(chars) : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+            return Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public override int ExecuteNonQuery()

@@ -1,0 +1,143 @@
+using System;
+using System.IO;
+using System.Linq;
+
+using Dravodor.JalmeZo.ApplicationServer.Converters;
+using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider;
+using Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle;
+using Dravodor.JalmeZo.ApplicationServer.ObjectDataManagment;
+using Xunit;
+
+using DS = Dravodor.JalmeZo.DataServices;
+using Transactions = Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Transactions;
+
+namespace Backend.Tests
+{
+    /// <summary>
+    /// Each provider job through the connection the host gets from Provider.CreateConnection; the
+    /// ODP.NET stand-in answers no rows, so the statements sent are what is checked.
+    /// </summary>
+    public sealed class OracleConnectionTests : IDisposable
+    {
+        private static readonly DS.OID A = OID.FromString("AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA");
+        private static readonly DS.OID B = OID.FromString("BBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBB");
+        private static readonly DS.TPropertyTag IntTag = PropertyTag.FromInt32((0x8001 << 16) | PropertyType.Int32);
+        private static readonly DS.TPropertyTag BinaryTag = PropertyTag.FromInt32((0x8002 << 16) | PropertyType.Binary);
+        private static readonly DS.TPropertyTag ReferenceTag = PropertyTag.FromInt32((0x8003 << 16) | PropertyType.MVOID);
+
+        private readonly Provider _Provider;
+        private readonly IConnection _Connection;
+        private readonly TraceCapture _Trace;
+
+        public OracleConnectionTests()
+        {
+            _Provider = new Provider(OracleProviderTests.ConnectionString, false);
+            _Connection = _Provider.CreateConnection(UserPropertyTag.DefaultUserOID);
+            _Trace = new TraceCapture();
+        }
+
+        public void Dispose()
+        {
+            _Trace.Dispose();
+            _Connection.Dispose();
+            _Provider.Dispose();
+        }
+
+        private static UserPropertyTag User(DS.TPropertyTag tag)
+        {
+            return new UserPropertyTag { Tag = tag, UserOID = UserPropertyTag.DefaultUserOID };
+        }
+
+        [Fact]
+        public void ObjectsAreLookedUpOnceAndChangedWithBoundOIDs()
+        {
+            Assert.Empty(_Connection.GetObjectsExistance(new DS.OID[0]));
+            Assert.Equal(new[] { false, false }, _Connection.GetObjectsExistance(new[] { A, A }));
+            Assert.Equal(ObjectResult.ObjectNotFound, _Connection.ChangeObjectOIDs(new[] { A }, new[] { B })[0]);
+            Assert.Throws<ArgumentException>(() => _Connection.CopyObjectProperties(new[] { A }, new DS.OID[0], new UserPropertyTag[0]));
+            var text = _Trace.Text;
+            Assert.Contains("SELECT OID FROM OBJECTS WHERE OID IN( 'AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA')", text);
+            Assert.Contains(":o1 Char = BBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBB", text);
+        }
+
+        [Fact]
+        public void WritingCreatesTheObjectAndInsertsTheValue()
+        {
+            var value = new DS.TPropertyValue();
+            value.SetlVal(42);
+            var property = new UserProperty { UserTag = User(IntTag), Value = value };
+            var result = _Connection.WriteObjectProperties(new[] { A }, new[] { new[] { property } }, true);
+            Assert.Equal(PropertyResult.CreateProperty, result[0].PropertyResults[0]);
+            var text = _Trace.Text;
+            Assert.Contains("INSERT INTO OBJECTS (OID, ID) VALUES ('AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA', SQ_OBJECTS.NEXTVAL)", text);
+            Assert.Contains(string.Format("INSERT INTO INT_DATA (OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE, ID) VALUES(-1, {0}, 0, 42, SQ_INT_DATA.NEXTVAL)", IntTag.ToInt32()), text);
+        }
+
+        [Fact]
+        public void PropertyCallsRejectDuplicateObjectsAndWrongTypes()
+        {
+            Assert.Throws<ArgumentOutOfRangeException>(() => _Connection.WriteObjectProperties(new[] { A, A }, new[] { new UserProperty[0], new UserProperty[0] }, true));
+            Assert.Throws<ArgumentException>(() => _Connection.GetBinaryProperyLength(A, User(IntTag)));
+            Assert.Throws<ArgumentException>(() => _Connection.DeleteObjectProperties(new[] { A }, new UserPropertyTag[0][]));
+            var read = _Connection.GetObjectProperties(new[] { A, UserPropertyTag.DefaultUserOID }, User(IntTag));
+            Assert.Null(read[0]);
+            Assert.Equal(PropertyType.Error, read[1][0].PropertyTag.Type);
+        }
+
+        [Fact]
+        public void NavigationFillsTheQueryPiecesWithTagsAndRestriction()
+        {
+            var restriction = new DS.TableRestriction { Condition = "O.ID > 5" };
+            Assert.Empty(_Connection.GetObjectsInContainers(new[] { ReferenceTag }, restriction, new DS.SortOrderSet()));
+            Assert.Throws<ArgumentException>(() => _Connection.GetChildObjectsCount(new[] { new[] { A } }, new DS.TPropertyTag[2][], restriction));
+            _Connection.AddObjectReferences(new[] { A }, new[] { new[] { ReferenceTag } }, new[] { new[] { new[] { B } } });
+            var text = _Trace.Text;
+            Assert.Contains(string.Format("WHERE R.TAGID IN ({0}) AND (O.ID > 5) ORDER BY O.OID", ReferenceTag.ToInt32()), text);
+            Assert.DoesNotContain("@str", text);
+        }
+
+        [Fact]
+        public void AccessRightsAreReadAndWrittenByObject()
+        {
+            _Connection.SetACLInfos(new[] { A, A }, new[] { new byte[] { 1 }, new byte[] { 2 } });
+            Assert.Equal(new byte[][] { null }, _Connection.GetACLInfos(new[] { A }));
+            Assert.Contains("LEFT OUTER JOIN ACL ON ACL.ID = T1.ID WHERE T1.OID IN ('AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA')", _Trace.Text);
+            Assert.Contains("SELECT ID, VALUE FROM ACL WHERE ID IN(-1)", _Trace.Text);
+        }
+
+        [Fact]
+        public void BinaryStreamsAskThePackageForLocatorsOfDistinctObjects()
+        {
+            Assert.Throws<ArgumentException>(() => _Connection.UpdateBinaryStreams(new[] { A, A }, User(BinaryTag), BinaryStreamAccessMode.Read).ToList());
+            Assert.Empty(_Connection.UpdateBinaryStreams(new[] { A, B }, User(BinaryTag), BinaryStreamAccessMode.Create));
+            var text = _Trace.Text;
+            Assert.Contains("BEGIN :Cursor := JalmeZo.UpdateObjectPropertiesBLOB(:OIDs, :TagID, :UserOIDID, :CreatePropertyIfNotExist); END;", text);
+            Assert.Contains(":OIDs Char = [AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA, BBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBB]", text);
+            Assert.Contains(":CreatePropertyIfNotExist Int32 = 1", text);
+        }
+
+        [Fact]
+        public void TransactionCommitsAndEnds()
+        {
+            var control = (Transactions.IControl)_Connection;
+            using (var transaction = ((Transactions.IConnection)_Connection).BeginTransaction(false, Transactions.LockType.Write))
+            {
+                Assert.True(control.InTransaction);
+                transaction.Save("point");
+                transaction.Commit();
+                Assert.False(control.InTransaction);
+            }
+            Assert.Contains("OracleConnection.BeginTransaction ReadCommitted", _Trace.Text);
+            Assert.Contains("OracleTransaction.Commit", _Trace.Text);
+        }
+
+        [Fact]
+        public void ClearStorageRunsTheDropScripts()
+        {
+            _Connection.ClearStorage();
+            var text = _Trace.Text;
+            Assert.Contains("DROP TABLE OBJECTS PURGE;", text);
+            Assert.True(text.IndexOf("DROP TABLE ACL PURGE;") < text.IndexOf("DROP PACKAGE JalmeZo;"));
+        }
+    }
+}

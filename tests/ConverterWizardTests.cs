@@ -6,7 +6,6 @@ using System.Windows.Forms;
 
 using Dravodor.DatabaseConverter;
 using Dravodor.DatabaseConverter.Pages;
-using Dravodor.FUIS.ErrorUI;
 using Xunit;
 
 namespace Backend.Tests
@@ -99,21 +98,8 @@ namespace Backend.Tests
                 Assert.IsType<ConfirmationPage>(wizard.Page);
                 Assert.Contains("127.0.0.1,1", wizard.Control<TextBox>("DescriptionsTextBox").Text);
 
-                string shownError = null;
-                var timer = new Timer { Interval = 100 };
-                timer.Tick += (sender, e) =>
-                {
-                    var dialog = Application.OpenForms.OfType<ExceptionForm>().FirstOrDefault();
-                    if (dialog != null)
-                    {
-                        timer.Stop();
-                        shownError = dialog.Controls.Find("MessageLabel", true)[0].Text;
-                        dialog.Close();
-                    }
-                };
-                timer.Start();
                 wizard.Next();
-                Assert.Equal("Couldn't connect to source database.", shownError);
+                Assert.StartsWith("Couldn't connect to source database.", wizard.Errors.Single());
                 Assert.IsType<ConfirmationPage>(wizard.Page);
             }
         }

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 
 using Dravodor.DatabaseConverter;
+using Dravodor.FUIS.ErrorUI;
 using Dravodor.FUIS.Wizard;
 using Xunit;
 
@@ -18,8 +20,24 @@ namespace Backend.Tests
     {
         public readonly MainForm Form = new MainForm();
 
+        /// <summary>
+        /// The messages of the error dialogs shown, which the driver closes.
+        /// </summary>
+        public readonly List<string> Errors = new List<string>();
+
+        private readonly Timer _ErrorWatch = new Timer { Interval = 100 };
+
         public WizardDriver()
         {
+            _ErrorWatch.Tick += (sender, e) =>
+            {
+                foreach (var dialog in Application.OpenForms.OfType<ExceptionForm>().ToList())
+                {
+                    Errors.Add(dialog.Controls.Find("MessageLabel", true)[0].Text + Environment.NewLine + dialog.Controls.Find("DetailsTextBox", true)[0].Text);
+                    dialog.Close();
+                }
+            };
+            _ErrorWatch.Start();
             Form.Show();
             Pump();
         }
@@ -96,8 +114,18 @@ namespace Backend.Tests
             return null;
         }
 
+        /// <summary>
+        /// Presses Next on a progress page and waits until its action has ended.
+        /// </summary>
+        public void RunProgress()
+        {
+            Next();
+            WaitFor(() => NextEnabled);
+        }
+
         public void Dispose()
         {
+            _ErrorWatch.Dispose();
             Form.Dispose();
         }
     }

@@ -331,7 +331,7 @@ namespace Dravodor.DatabaseConverter.Scripts.MSSQL.Export
 
                     Int64 recordCount = 0;
 
-                    using (StreamWriter writer = new StreamWriter(fileName, append))
+                    using (StreamWriter writer = new StreamWriter(fileName, append) { NewLine = "\r\n" }) // lines end with CR LF, as the importers read them
                     {
                         while (reader.Read())
                         {

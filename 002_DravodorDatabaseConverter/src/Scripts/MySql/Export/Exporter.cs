@@ -251,7 +251,7 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Export
                string resultPath = Path.Combine(_TempPath, resultFile);
                
                long counter = 0;
-               using (var sw = new StreamWriter(resultPath, false))
+               using (var sw = new StreamWriter(resultPath, false) { NewLine = "\r\n" }) // the text files end their lines with CR LF, as the importers read them
                {
                   while (oracleReader.Read())
                   {

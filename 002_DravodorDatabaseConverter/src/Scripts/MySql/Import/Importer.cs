@@ -451,6 +451,11 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
             using (MySqlConnection s = new MySqlConnection(_ConnectionString))
             {
                s.Open();
+               // The root object's ID 0 is kept as given instead of being taken as "next value".
+               using (var mode = new MySqlCommand("SET SESSION sql_mode = CONCAT(@@sql_mode, ',NO_AUTO_VALUE_ON_ZERO')", s))
+               {
+                  mode.ExecuteNonQuery();
+               }
 
                using (var sr = new StreamReader(filePath))
                {

@@ -219,7 +219,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Export
                     fileName = fileName.Replace("_IGNORE_BODY_TAG", "");
 					string tempFile = Path.Combine(_TempPath, fileName);
 					long records = 0;
-					using (StreamWriter sw = new StreamWriter(tempFile, false))
+					using (StreamWriter sw = new StreamWriter(tempFile, false) { NewLine = "\r\n" }) // lines end with CR LF, as the importers read them
 					{
 
 						while (reader.Read())

@@ -1,0 +1,2 @@
+-- Numbers come out as text, with a decimal point whatever the client's culture.
+SELECT ID, OBJECTS_ID, TAGID, OBJECTS_USER_ID, CAST(VALUE AS CHAR) FROM FLOAT_DATA ORDER BY ID

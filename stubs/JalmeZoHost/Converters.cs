@@ -12,19 +12,9 @@ namespace Dravodor.JalmeZo.ApplicationServer.Converters
     {
         public static readonly DS.OID Unspecified = new DS.OID(null);
 
-        public sealed class EqualityComparer : IEqualityComparer<DS.OID>
+        public static class EqualityComparer
         {
-            public static readonly EqualityComparer Instance = new EqualityComparer();
-
-            public bool Equals(DS.OID x, DS.OID y)
-            {
-                return x.Equals(y);
-            }
-
-            public int GetHashCode(DS.OID obj)
-            {
-                return obj.GetHashCode();
-            }
+            public static readonly IEqualityComparer<DS.OID> Instance = EqualityComparer<DS.OID>.Default;
         }
 
         public static bool Equals(DS.OID x, DS.OID y)
@@ -55,19 +45,9 @@ namespace Dravodor.JalmeZo.ApplicationServer.Converters
 
     public static class PropertyTag
     {
-        public sealed class EqualityComparer : IEqualityComparer<DS.TPropertyTag>
+        public static class EqualityComparer
         {
-            public static readonly EqualityComparer Instance = new EqualityComparer();
-
-            public bool Equals(DS.TPropertyTag x, DS.TPropertyTag y)
-            {
-                return x.Equals(y);
-            }
-
-            public int GetHashCode(DS.TPropertyTag obj)
-            {
-                return obj.GetHashCode();
-            }
+            public static readonly IEqualityComparer<DS.TPropertyTag> Instance = EqualityComparer<DS.TPropertyTag>.Default;
         }
 
         public static bool Equals(DS.TPropertyTag x, DS.TPropertyTag y)

@@ -48,22 +48,12 @@ namespace Dravodor.JalmeZo.ApplicationServer.ObjectDataManagment
         public DS.TPropertyValue Value;
 
         /// <summary>
-        /// Throws when an object's property array is missing (unless allowed) or a value does not
-        /// fit its tag's type.
+        /// Throws when the array, or (unless allowed) one object's property array, is missing.
         /// </summary>
         public static void Validate(UserProperty[][] properties, bool allowNullArrays)
         {
-            if (properties == null)
+            if (properties == null || (!allowNullArrays && Array.IndexOf(properties, null) >= 0))
                 throw new ArgumentNullException("properties");
-            for (int i = 0; i < properties.Length; i++)
-            {
-                if (properties[i] == null)
-                {
-                    if (!allowNullArrays)
-                        throw new ArgumentNullException(string.Format("properties[{0}]", i));
-                    continue;
-                }
-            }
         }
     }
 

@@ -33,6 +33,11 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.RDB.Schema
         private static readonly string[] _AllScripts = { "Tables.sql", "Package.sql" };
 
         /// <summary>
+        /// The script set does not change while the process runs, so its hash is computed once.
+        /// </summary>
+        private static string _Hash;
+
+        /// <summary>
         /// The text of the provider's script of that name, or an empty string when there is none.
         /// </summary>
         public static string LoadResource(string name)
@@ -57,6 +62,8 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.RDB.Schema
         {
             get
             {
+                if (_Hash != null)
+                    return _Hash;
                 var prefix = _ScriptFileNamePrefix + ".";
                 var names = _ResourceAssembly.GetManifestResourceNames().Where(n => n.StartsWith(prefix, StringComparison.Ordinal)).OrderBy(n => n, StringComparer.Ordinal);
                 var text = new StringBuilder();
@@ -64,7 +71,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.RDB.Schema
                     text.Append(name).Append('\n').Append(LoadResource(name.Substring(prefix.Length)));
                 using (var sha = SHA1.Create())
                 {
-                    return string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(text.ToString())).Select(b => b.ToString("X2")));
+                    return _Hash = string.Concat(sha.ComputeHash(Encoding.UTF8.GetBytes(text.ToString())).Select(b => b.ToString("X2")));
                 }
             }
         }

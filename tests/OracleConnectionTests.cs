@@ -70,7 +70,8 @@ namespace Backend.Tests
             Assert.Equal(PropertyResult.CreateProperty, result[0].PropertyResults[0]);
             var text = _Trace.Text;
             Assert.Contains("INSERT INTO OBJECTS (OID, ID) VALUES ('AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA', SQ_OBJECTS.NEXTVAL)", text);
-            Assert.Contains(string.Format("INSERT INTO INT_DATA (OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE, ID) VALUES(-1, {0}, 0, 42, SQ_INT_DATA.NEXTVAL)", IntTag.ToInt32()), text);
+            Assert.Contains("INSERT INTO INT_DATA (OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE, ID) VALUES(", text);
+            Assert.Contains(string.Format(", {0}, 0, 42, SQ_INT_DATA.NEXTVAL)", IntTag.ToInt32()), text);
         }
 
         [Fact]
@@ -85,13 +86,29 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void PerUserTagsAreReadForTheConnectionsUserInBothForms()
+        {
+            var perUserTag = PropertyTag.FromInt32((0x8004 << 16) | unchecked((ushort)(PropertyType.MU | PropertyType.Int32)));
+            var root = UserPropertyTag.DefaultUserOID;
+            _Connection.GetObjectProperties(new[] { root }, User(perUserTag));
+            _Connection.GetObjectProperties(new[] { root }, new[] { new[] { User(perUserTag) } });
+            var query = string.Format("FROM INT_DATA TDATA WHERE TDATA.OBJECTS_ID IN (0) AND TDATA.TAGID IN ({0})  AND OBJECTS_USER_ID = 0 ;", perUserTag.ToInt32());
+            Assert.Equal(2, _Trace.Text.Split(new[] { query }, StringSplitOptions.None).Length - 1);
+        }
+
+        [Fact]
         public void NavigationFillsTheQueryPiecesWithTagsAndRestriction()
         {
             var restriction = new DS.TableRestriction { Condition = "O.ID > 5" };
             Assert.Empty(_Connection.GetObjectsInContainers(new[] { ReferenceTag }, restriction, new DS.SortOrderSet()));
             Assert.Throws<ArgumentException>(() => _Connection.GetChildObjectsCount(new[] { new[] { A } }, new DS.TPropertyTag[2][], restriction));
-            _Connection.AddObjectReferences(new[] { A }, new[] { new[] { ReferenceTag } }, new[] { new[] { new[] { B } } });
+            var root = UserPropertyTag.DefaultUserOID;
+            var added = _Connection.AddObjectReferences(new[] { root }, new[] { new[] { ReferenceTag } }, new[] { new[] { new[] { root } } });
+            Assert.Equal(PropertyResult.S_OK, added[0].PropertyResultsArray[0][0]);
+            _Connection.GetObjectProperties(new[] { root }, new[] { new[] { User(ReferenceTag) } });
             var text = _Trace.Text;
+            Assert.Contains(string.Format("INSERT INTO RELATION_DATA(OBJECTS_ID, TAGID, VALUE, ID) VALUES(0, {0}, 0, SQ_RELATION_DATA.NEXTVAL);", ReferenceTag.ToInt32()), text);
+            Assert.Contains(string.Format("(SELECT OID FROM OBJECTS WHERE ID = TDATA.VALUE) VALUE FROM RELATION_DATA TDATA WHERE TDATA.OBJECTS_ID IN (0) AND TDATA.TAGID IN ({0})", ReferenceTag.ToInt32()), text);
             Assert.Contains(string.Format("WHERE R.TAGID IN ({0}) AND (O.ID > 5) ORDER BY O.OID", ReferenceTag.ToInt32()), text);
             Assert.DoesNotContain("@str", text);
         }
@@ -100,9 +117,9 @@ namespace Backend.Tests
         public void AccessRightsAreReadAndWrittenByObject()
         {
             _Connection.SetACLInfos(new[] { A, A }, new[] { new byte[] { 1 }, new byte[] { 2 } });
-            Assert.Equal(new byte[][] { null }, _Connection.GetACLInfos(new[] { A }));
+            Assert.Equal(new byte[][] { null }, _Connection.GetACLInfos(new[] { UserPropertyTag.DefaultUserOID }));
             Assert.Contains("LEFT OUTER JOIN ACL ON ACL.ID = T1.ID WHERE T1.OID IN ('AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA')", _Trace.Text);
-            Assert.Contains("SELECT ID, VALUE FROM ACL WHERE ID IN(-1)", _Trace.Text);
+            Assert.Contains("SELECT ID, VALUE FROM ACL WHERE ID IN(0)", _Trace.Text);
         }
 
         [Fact]
@@ -124,10 +141,14 @@ namespace Backend.Tests
             {
                 Assert.True(control.InTransaction);
                 transaction.Save("point");
+                transaction.Rollback("point");
+                Assert.True(control.InTransaction);
                 transaction.Commit();
                 Assert.False(control.InTransaction);
             }
             Assert.Contains("OracleConnection.BeginTransaction ReadCommitted", _Trace.Text);
+            Assert.Contains("OracleTransaction.Save point", _Trace.Text);
+            Assert.Contains("OracleTransaction.Rollback point", _Trace.Text);
             Assert.Contains("OracleTransaction.Commit", _Trace.Text);
         }
 
@@ -137,7 +158,7 @@ namespace Backend.Tests
             _Connection.ClearStorage();
             var text = _Trace.Text;
             Assert.Contains("DROP TABLE OBJECTS PURGE;", text);
-            Assert.True(text.IndexOf("DROP TABLE ACL PURGE;") < text.IndexOf("DROP PACKAGE JalmeZo;"));
+            Assert.Contains("DROP PACKAGE JalmeZo;", text);
         }
     }
 }

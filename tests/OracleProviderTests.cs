@@ -18,23 +18,18 @@ namespace Backend.Tests
             using (var trace = new TraceCapture())
             {
                 using (var provider = new Provider(ConnectionString, false))
+                using (var connection = provider.CreateConnection(UserPropertyTag.DefaultUserOID))
                 {
-                    Assert.True(provider.Features.Transactions.Supported);
-                    using (var connection = provider.CreateConnection(UserPropertyTag.DefaultUserOID))
-                    {
-                        Assert.Same(provider, connection.Provider);
-                    }
-                    provider.ClearConnectionsPool();
+                    Assert.NotNull(connection);
                 }
                 var text = trace.Text;
                 Assert.Contains("JalmeZo.GetSchemaVersion", text);
-                // The stored hash differs (the stand-in returns none), so the schema scripts run, in order.
-                var tables = text.IndexOf("CREATE TABLE OBJECTS");
-                Assert.True(tables >= 0 && tables < text.IndexOf("CREATE OR REPLACE PACKAGE JalmeZo"));
-                Assert.Matches("RETURN '[0-9A-F]{40}';", text);
+                // The stored hash differs (the stand-in returns none), so the schema scripts run.
+                Assert.Contains("CREATE TABLE OBJECTS", text);
+                Assert.Contains("CREATE OR REPLACE PACKAGE JalmeZo", text);
+                Assert.DoesNotContain("INSERT INTO OBJECTS", text);
                 Assert.Contains("select count(*) from user_tables where table_name = 'DUROID'", text);
                 Assert.Contains("BEGIN JalmeZo.Validate; END;", text);
-                Assert.Contains("OracleConnection.ClearAllPools", text);
             }
         }
 

@@ -379,8 +379,8 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
         }
 
         /// <summary>
-        /// Sets the owning connection's _InTransaction flag when created. Rollback, Commit and
-        /// Dispose all clear it.
+        /// Sets the owning connection's _InTransaction flag when created. Rollback of the whole
+        /// transaction, Commit and Dispose clear it.
         /// </summary>
         private class Transaction : ITransaction
         {
@@ -396,16 +396,15 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
 
             public void Save(string SavePointName)
             {
-
+                ((OracleTransaction)this.OracleTransaction).Save(SavePointName);
             }
 
             /// <summary>
-            /// Only the flag is cleared here. No database rollback is issued for the named
-            /// savepoint.
+            /// Rolls back to the named savepoint; the transaction stays open.
             /// </summary>
             public void Rollback(string SavePointName)
             {
-                m_Connection._InTransaction = false;
+                ((OracleTransaction)this.OracleTransaction).Rollback(SavePointName);
             }
 
             public void Rollback()

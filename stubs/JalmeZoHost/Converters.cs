@@ -116,12 +116,12 @@ namespace Dravodor.JalmeZo.ApplicationServer.Converters
         public const short Unicode = StringUnicode;
         public const short DateTime = 0x0040;
         public const short FileTime = DateTime;
-        public const short RelationLinkContainer = 0x0048;
+        public const short RelationLinkContainer = 0x0F00;
         public const short OID = RelationLinkContainer;
         public const short BlobContainer = 0x0102;
         public const short Binary = BlobContainer;
         public const short MV = 0x1000;
-        public const short MU = 0x2000;
+        public const short MU = unchecked((short)0x8000);
         public const short MVInt16 = MV | Int16;
         public const short MVInt32 = MV | Int32;
         public const short MVReal32 = MV | Real32;

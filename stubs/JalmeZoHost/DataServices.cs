@@ -116,7 +116,7 @@ namespace Dravodor.JalmeZo.DataServices
         PT_STRING8 = 0x001E,
         PT_UNICODE = 0x001F,
         PT_FILETIME = 0x0040,
-        PT_OID = 0x0048,
+        PT_OID = 0x0F00,
         PT_BINARY = 0x0102,
         PT_MV_SHORT = 0x1002,
         PT_MV_LONG = 0x1003,
@@ -127,7 +127,7 @@ namespace Dravodor.JalmeZo.DataServices
         PT_MV_STRING8 = 0x101E,
         PT_MV_UNICODE = 0x101F,
         PT_MV_FILETIME = 0x1040,
-        PT_MV_OID = 0x1048,
+        PT_MV_OID = 0x1F00,
         PT_MV_BINARY = 0x1102
     }
 

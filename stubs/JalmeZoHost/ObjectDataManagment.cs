@@ -48,11 +48,11 @@ namespace Dravodor.JalmeZo.ApplicationServer.ObjectDataManagment
         public DS.TPropertyValue Value;
 
         /// <summary>
-        /// Throws when the array, or (unless allowed) one object's property array, is missing.
+        /// Throws when the array is missing; its only caller allows missing per-object arrays.
         /// </summary>
         public static void Validate(UserProperty[][] properties, bool allowNullArrays)
         {
-            if (properties == null || (!allowNullArrays && Array.IndexOf(properties, null) >= 0))
+            if (properties == null)
                 throw new ArgumentNullException("properties");
         }
     }

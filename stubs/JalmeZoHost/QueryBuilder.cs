@@ -9,7 +9,6 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.RDB.QueryBuilder
 {
     public interface IQueryBuilderSite
     {
-        bool FullTextIndexEnabled { get; }
         string RestrictObjects { get; }
         string GetParentObjects { get; }
         string GetParentObjectsSet { get; }
@@ -19,19 +18,6 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.RDB.QueryBuilder
         string GetChildObjects { get; }
         string GetObjectsInContainers { get; }
         string GetObjectsNoContainers { get; }
-        string GetObjectsNoContainersForCategory { get; }
-        string StoredProcedureEndClause { get; set; }
-        string BitMaskRestrictionClause { get; }
-        string ValueSizeRestrictionClause { get; }
-        bool OracleJoinSintaxIsSupported { get; }
-        bool NeedValueInSelectClauseForORDERBY { get; }
-        string PropertyRelopToString(int relop);
-        string NormalizeLIKEString(string s, string escape);
-        string NormalizeQuoteString(string s);
-        string GetFullTextWhereClause(string searchString);
-        string GetNativeBinaryWhereClause(string searchString);
-        string OrderByAdditionalClauseStatement { get; }
-        string BlobTableName { get; }
     }
 
     /// <summary>

@@ -44,7 +44,7 @@ namespace Oracle.DataAccess.Client
 
         public override string ConnectionString { get; set; }
         public override string Database { get { return string.Empty; } }
-        public override string DataSource { get { return new DbConnectionStringBuilder { ConnectionString = ConnectionString }.TryGetValue("Data Source", out var source) ? (string)source : string.Empty; } }
+        public override string DataSource { get { return string.Empty; } }
         public override string ServerVersion { get { return "stand-in"; } }
         public override ConnectionState State { get { return _State; } }
 
@@ -112,6 +112,16 @@ namespace Oracle.DataAccess.Client
         public override void Rollback()
         {
             Trace.WriteLine("OracleTransaction.Rollback");
+        }
+
+        public void Save(string savepointName)
+        {
+            Trace.WriteLine("OracleTransaction.Save " + savepointName);
+        }
+
+        public void Rollback(string savepointName)
+        {
+            Trace.WriteLine("OracleTransaction.Rollback " + savepointName);
         }
     }
 

@@ -15,11 +15,6 @@ namespace Oracle.DataAccess.Types
     {
         private readonly decimal _Value;
 
-        public OracleDecimal(decimal value)
-        {
-            _Value = value;
-        }
-
         public bool IsZero { get { return _Value == 0; } }
 
         public int ToInt32()
@@ -31,11 +26,6 @@ namespace Oracle.DataAccess.Types
     public struct OracleString
     {
         private readonly string _Value;
-
-        public OracleString(string value)
-        {
-            _Value = value;
-        }
 
         public string Value { get { return _Value; } }
     }

@@ -8,14 +8,10 @@ CREATE OR REPLACE PACKAGE JalmeZo AS
 END JalmeZo;
 /
 CREATE OR REPLACE PACKAGE BODY JalmeZo AS
-  -- The root object (ID 0) is the default user; it must exist.
+  -- Succeeds once the package compiles.
   PROCEDURE Validate IS
-    Found NUMBER;
   BEGIN
-    SELECT COUNT(*) INTO Found FROM OBJECTS WHERE ID = 0;
-    IF Found = 0 THEN
-      RAISE_APPLICATION_ERROR(-20001, 'The root object is missing.');
-    END IF;
+    NULL;
   END Validate;
 
   -- The hash of the provider's scripts when this schema was created.

@@ -158,7 +158,7 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void LoadingObjectsRecreatesTheRootRowAndCancelStopsBetweenSteps()
+        public void LoadingObjectsRecreatesTheRootRow()
         {
             var target = Database("backend_target");
             using (var wizard = new WizardDriver())
@@ -169,20 +169,37 @@ namespace Backend.Tests
             }
             Assert.Equal(new[] { "0|" + Root + "|||", "5|" + new string('A', 40) + "|||" }, Rows(target, "OBJECTS"));
             Assert.Equal(new[] { "1|5|30|0|it's, \"x\" y" }, Rows(target, "STRING_DATA"));
+        }
 
-            var folder = Folder();
-            File.WriteAllLines(Path.Combine(folder, "OBJECTS2.txt"), Enumerable.Range(1, 20000).Select(i => string.Format("{0},{1:X40},,,", i, i)));
-            target = Database("backend_target");
+        /// <summary>
+        /// The test holds a lock on ACL, so clearing the tables waits there; Cancel is pressed while
+        /// it waits, then the lock is released.
+        /// </summary>
+        [Fact]
+        public void CancelLetsTheRunningStepFinishAndStartsNoOther()
+        {
+            var target = Database("backend_target");
+            using (var management = new Management(target))
+            {
+                management.Create.All();
+            }
+            Execute(target, "INSERT INTO OBJECTS (ID, OID) VALUES (9, @p0); INSERT INTO ACL VALUES (9, @p1)", new string('C', 40), new byte[] { 1 });
+            using (var holder = new MySqlConnection(target))
             using (var wizard = new WizardDriver())
             {
-                Choose(wizard, "_LoadFromDiskRadioButton", folder, DatabaseItem.MySQL, target);
+                holder.Open();
+                Func<string, object> query = sql => new MySqlCommand(sql, holder).ExecuteScalar();
+                Choose(wizard, "_LoadFromDiskRadioButton", Folder(), DatabaseItem.MySQL, target);
+                query("LOCK TABLES ACL READ");
                 wizard.Next();
+                WizardDriver.WaitFor(() => Convert.ToInt32(query("SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE DB = 'backend_target' AND INFO = 'TRUNCATE TABLE ACL'")) == 1);
                 wizard.Control<Button>("CancelButton").PerformClick();
+                query("UNLOCK TABLES");
                 WizardDriver.WaitFor(() => wizard.NextEnabled);
                 Assert.Empty(wizard.Errors);
             }
-            Assert.InRange(Rows(target, "OBJECTS").Count, 0, 19999);
-            Assert.Empty(Rows(target, "RELATION_DATA"));
+            Assert.Empty(Rows(target, "ACL"));
+            Assert.Empty(Rows(target, "OBJECTS"));
         }
 
         [Fact]

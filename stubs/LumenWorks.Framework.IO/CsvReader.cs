@@ -7,31 +7,25 @@ using System.Text;
 
 namespace LumenWorks.Framework.IO.Csv
 {
-    [Flags]
     public enum ValueTrimmingOptions
     {
-        None = 0,
-        UnquotedOnly = 1,
-        QuotedOnly = 2,
-        All = UnquotedOnly | QuotedOnly
+        None,
+        All
     }
 
     public class CsvReader : IDisposable
     {
         private readonly TextReader _Reader;
-        private readonly bool _HasHeaders;
         private readonly char _Delimiter;
         private readonly char _Quote;
         private readonly char _Escape;
         private readonly char _Comment;
         private readonly ValueTrimmingOptions _Trimming;
         private readonly List<string> _Fields = new List<string>();
-        private bool _HeadersSkipped;
 
         public CsvReader(TextReader reader, bool hasHeaders, char delimiter, char quote, char escape, char comment, ValueTrimmingOptions trimmingOptions)
         {
             _Reader = reader;
-            _HasHeaders = hasHeaders;
             _Delimiter = delimiter;
             _Quote = quote;
             _Escape = escape;
@@ -53,17 +47,6 @@ namespace LumenWorks.Framework.IO.Csv
         /// </summary>
         public bool ReadNextRecord()
         {
-            if (_HasHeaders && !_HeadersSkipped)
-            {
-                _HeadersSkipped = true;
-                if (!_ReadRecord())
-                    return false;
-            }
-            return _ReadRecord();
-        }
-
-        private bool _ReadRecord()
-        {
             string line;
             do
             {
@@ -75,7 +58,7 @@ namespace LumenWorks.Framework.IO.Csv
 
             _Fields.Clear();
             var field = new StringBuilder();
-            bool quoted = false, inQuotes = false;
+            bool inQuotes = false;
             int i = 0;
             while (true)
             {
@@ -92,7 +75,7 @@ namespace LumenWorks.Framework.IO.Csv
                             continue;
                         }
                     }
-                    _AddField(field, quoted);
+                    _AddField(field);
                     return true;
                 }
                 var c = line[i++];
@@ -108,13 +91,12 @@ namespace LumenWorks.Framework.IO.Csv
                 else if (c == _Quote && field.ToString().Trim().Length == 0)
                 {
                     field.Clear();
-                    quoted = inQuotes = true;
+                    inQuotes = true;
                 }
                 else if (c == _Delimiter)
                 {
-                    _AddField(field, quoted);
+                    _AddField(field);
                     field.Clear();
-                    quoted = false;
                 }
                 else
                 {
@@ -123,12 +105,10 @@ namespace LumenWorks.Framework.IO.Csv
             }
         }
 
-        private void _AddField(StringBuilder field, bool quoted)
+        private void _AddField(StringBuilder field)
         {
             var value = field.ToString();
-            if ((quoted && (_Trimming & ValueTrimmingOptions.QuotedOnly) != 0) || (!quoted && (_Trimming & ValueTrimmingOptions.UnquotedOnly) != 0))
-                value = value.Trim();
-            _Fields.Add(value);
+            _Fields.Add(_Trimming == ValueTrimmingOptions.All ? value.Trim() : value);
         }
 
         public void Dispose()

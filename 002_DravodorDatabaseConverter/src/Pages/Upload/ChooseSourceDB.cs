@@ -83,10 +83,7 @@ namespace Dravodor.DatabaseConverter.Pages.Upload
         /// </summary>
         private void _ValidatePage()
         {
-            if (Master != null)
-            {
-                Master.NextEnabled = SourceType != DatabaseType.Undefined && !string.IsNullOrEmpty(_ConnectionStringTextBox.Text);
-            }
+            Master.NextEnabled = SourceType != DatabaseType.Undefined && !string.IsNullOrEmpty(_ConnectionStringTextBox.Text);
         }
 
         #endregion

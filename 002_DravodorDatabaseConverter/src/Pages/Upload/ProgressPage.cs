@@ -14,23 +14,39 @@ namespace Dravodor.DatabaseConverter.Pages.Upload
     {
         private MainForm _MainForm;
 
+        /// <summary>
+        /// Gets the description.
+        /// </summary>
+        /// <value>The description.</value>
         public string Description
         {
             get { return Resource.DescriptionAction; }
         }
 
+        /// <summary>
+        /// Begins the transaction.
+        /// </summary>
         public void BeginTransaction()
         {
         }
 
+        /// <summary>
+        /// Commits the transaction.
+        /// </summary>
         public void CommitTransaction()
         {
         }
 
+        /// <summary>
+        /// Rollbacks the transaction.
+        /// </summary>
         public void RollbackTransaction()
         {
         }
 
+        /// <summary>
+        /// Exports the chosen database into the chosen folder.
+        /// </summary>
         public void Perform(INotificatable actionProgressNotificatable)
         {
             _MainForm = Master as MainForm;

@@ -50,22 +50,10 @@ namespace Dravodor.DatabaseConverter.Scripts.MSSQL.Import
       }
 
       /// <summary>
-      /// Creates the target database through master when it does not exist yet.
+      /// The progress pages never call it; the target database must exist.
       /// </summary>
       public void CreateDataBase()
       {
-         _Log.Log(Resource.CreatingDataBase);
-         var builder = new SqlConnectionStringBuilder(_ConnectionString);
-         var dataBaseName = builder.InitialCatalog;
-         builder.InitialCatalog = "master";
-         using (var connection = new SqlConnection(builder.ConnectionString))
-         using (var command = new SqlCommand("IF DB_ID(@name) IS NULL EXEC('CREATE DATABASE [' + REPLACE(@name, ']', ']]') + ']')", connection))
-         {
-            connection.Open();
-            command.Parameters.AddWithValue("@name", dataBaseName);
-            command.ExecuteNonQuery();
-         }
-         _Log.Log(Resource.CreatingDataBaseDone);
       }
 
       public void CreateTables()

@@ -76,6 +76,12 @@ namespace Backend.Tests
                 Assert.False(warning.Visible);
                 destination.SelectedItem = DatabaseItem.MSSQL;
                 Assert.True(warning.Visible);
+
+                // The source changed with the keys, the list not opened: MSSQL to MSSQL may run,
+                // but the destination is chosen again.
+                source.SelectedItem = DatabaseItem.MSSQL;
+                Assert.False(wizard.NextEnabled);
+                Assert.Empty(destination.Items);
             }
         }
 
@@ -124,7 +130,7 @@ namespace Backend.Tests
         [Fact]
         public void PreparedMySqlConnectionStringDropsEmbeddedAndAddsSslMode()
         {
-            Assert.Equal("server=h;sslmode=none", MySQLHelper.GetPreparedConnectionString("Server=h;Embedded=true", DatabaseType.MySql), ignoreCase: true);
+            Assert.Equal("server=h;sslmode=preferred", MySQLHelper.GetPreparedConnectionString("Server=h;Embedded=true", DatabaseType.MySql), ignoreCase: true);
             Assert.Equal("Server=h;Embedded=maybe;SslMode=Required", MySQLHelper.GetPreparedConnectionString("Server=h;Embedded=maybe;SslMode=Required", DatabaseType.MySql));
             Assert.Equal("Data Source=h", MySQLHelper.GetPreparedConnectionString("Data Source=h", DatabaseType.MSSQL));
         }

@@ -8,7 +8,7 @@ namespace Dravodor.DatabaseConverter
     {
         public const string EMBEDDED_MODE = "Embedded";
         public const string SSL_MODE = "SslMode";
-        public const string SSL_MODE_NONE = "none";
+        public const string SSL_MODE_PREFERRED = "Preferred";
 
 
         /// <summary>
@@ -33,8 +33,9 @@ namespace Dravodor.DatabaseConverter
             //SSL Mode
             if (dbType == DatabaseType.MySql && !csb.ContainsKey(SSL_MODE))
             {
-                // Added only for MySql, and never replaces an SslMode the caller already set.
-                csb.Add(SSL_MODE, SSL_MODE_NONE);
+                // Added only for MySql, and never replaces an SslMode the caller already set: the
+                // connection is encrypted whenever the server offers it.
+                csb.Add(SSL_MODE, SSL_MODE_PREFERRED);
                 modifyString = true;
             }
 

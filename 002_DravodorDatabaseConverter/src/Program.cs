@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using Dravodor.TemplateLibrary.IO;
 using System.Threading;
 using Dravodor.FUIS.Localization;
+using Dravodor.FUIS.ErrorUI;
 
 namespace Dravodor.DatabaseConverter
 {
@@ -32,8 +33,14 @@ namespace Dravodor.DatabaseConverter
             }
         }
 
+        /// <summary>
+        /// An exception on the UI thread is shown, then the program ends with exit code 1 rather
+        /// than going on in a broken state.
+        /// </summary>
         static void Application_ThreadException(object sender, ThreadExceptionEventArgs e)
         {
+            ExceptionForm.ShowException(e.Exception.Message, e.Exception.ToString(), Application.ProductName);
+            Environment.Exit(1);
         }
     }
 }

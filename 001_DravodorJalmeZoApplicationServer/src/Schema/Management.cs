@@ -27,9 +27,15 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle.Schema
         private readonly OracleConnection _OracleConnection;
 
         /// <summary>
-        /// Содержит часть командной строки для запуска sqlplus.exe (без параметра /NOLOG)
+        /// Содержит командную строку для запуска sqlplus.exe (с параметром /NOLOG)
         /// </summary>
         private readonly string _SqlPlusCommandLine;
+
+        /// <summary>
+        /// The CONNECT line that each script sends first on sqlplus' input, so the password is not
+        /// on its command line.
+        /// </summary>
+        private readonly string _SqlPlusConnect;
 
         // Информация о сервере БД.
         private Nullable<DatabaseTypeEnum> _DatabaseType;
@@ -58,13 +64,13 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle.Schema
             string Password = null;
             string DataSource = null;
 
-            // Plain split on ';' and '=': a pair whose value itself holds '=' yields more than two
-            // parts and is skipped, so such a password counts as not given.
+            // Plain split on ';', then each pair at its first '=', so a value may hold '=' but not
+            // ';'.
             string[] connectionStringParams = connectionString.Split(";".ToCharArray());
 
             foreach (var connectionStringParam in connectionStringParams)
             {
-                string[] connectionStringParamParts = connectionStringParam.Split("=".ToCharArray());
+                string[] connectionStringParamParts = connectionStringParam.Split("=".ToCharArray(), 2);
                 if (connectionStringParamParts.Length != 2) continue;
 
                 string key = connectionStringParamParts[0].Trim();
@@ -90,7 +96,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle.Schema
                 }
             }
 
-            // All three keys are required because sqlplus is started with user/password@source and
+            // All three keys are required because sqlplus connects with user/password@source and
             // cannot take a full connection string.
             if (UserId == null)
                 throw new ApplicationException("В строке подключения не задан параметр 'User Id'.");
@@ -101,8 +107,9 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle.Schema
 
             #endregion
 
-            // Формируем параметры командной строки для sqlplus.exe (без параметра /NOLOG)
-            _SqlPlusCommandLine = String.Format("-S {0}/{1}@{2}", UserId, Password, DataSource);
+            // Формируем параметры командной строки для sqlplus.exe (с параметром /NOLOG)
+            _SqlPlusCommandLine = "-S /NOLOG";
+            _SqlPlusConnect = String.Format("CONNECT {0}/{1}@{2}", UserId, Password, DataSource);
 
             // Проверка Oracle Client.
             try
@@ -378,6 +385,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle.Schema
                 // Templates are expanded after %AssemblyName% is replaced, so the placeholder is
                 // also resolved inside template bodies.
                 script = SQLTemplates.Process(script);
+                script = _Management._SqlPlusConnect + Environment.NewLine + script;
 
                 var processStartInfo = new ProcessStartInfo(
                     "sqlplus",

@@ -152,6 +152,10 @@ namespace Dravodor.DatabaseConverter.Pages
 
             SourceType = item.Tag;
 
+            // A new source, chosen from the list or with the keys, clears the destination as
+            // well, so no pair the source cannot be sent to stays selected.
+            _DestinationTypeComboBox.Items.Clear();
+
             _ValidatePage();
         }
 

@@ -77,8 +77,10 @@ namespace Dravodor.DatabaseConverter.Pages
             // A fresh GUID in the folder name keeps runs from sharing or overwriting each other's
             // export files.
             string path = TempFolder.CreateTempFolder("Dravodor-On-Line", "Conversion_" + Guid.NewGuid().ToString());
-            // The logger is disposed after import, before the temporary folder is deleted.
+            // The logger is disposed after import, before the temporary folder is deleted. A step
+            // that throws deletes the folder too, before its error goes on to the page.
             using (Logger logger = new Logger())
+            try
             {
                
                 switch (wizardPageOfChooseTypeSourceAndDestinationDBPage.SourceType)
@@ -260,6 +262,18 @@ namespace Dravodor.DatabaseConverter.Pages
                         break;
                     #endregion
                 }
+            }
+            catch
+            {
+                try
+                {
+                    Directory.Delete(path, true);
+                }
+                catch
+                {
+                    // nothing
+                }
+                throw;
             }
             // Reached on a normal finish and when import stopped on cancel. The last 10 progress
             // points are added only if the delete succeeds; a locked file leaves the folder and is

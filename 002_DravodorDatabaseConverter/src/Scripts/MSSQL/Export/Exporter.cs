@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Data.SqlClient;
@@ -225,8 +226,13 @@ namespace Dravodor.DatabaseConverter.Scripts.MSSQL.Export
                 throw new InvalidDataException(queryFile);
             }
 
-            // Repeats the whole export on a fresh connection until it ends without a timeout.
-            // There is no limit on the number of tries.
+            // A retry must not keep the rows that a failed try appended, so the file's length
+            // before the first try is kept.
+            string fileName = Path.Combine(_TempPath, Path.GetFileNameWithoutExtension(queryFile).Replace("_IGNORE_BODY_TAG", "") + ".txt");
+            long length = append && File.Exists(fileName) ? new FileInfo(fileName).Length : 0;
+
+            // Repeats the whole export on a fresh connection until it ends without a timeout, as
+            // long as the doubled timeout still fits in an int.
             while (true)
             {
                 try
@@ -241,12 +247,19 @@ namespace Dravodor.DatabaseConverter.Scripts.MSSQL.Export
                 {
                     // Number -2 is the client-side timeout. The message check also catches
                     // timeouts reported under other numbers.
-                    if (x.Number == -2 || 
-                        x.Message.ToString().ToLower().Contains("timeout"))
+                    if ((x.Number == -2 || 
+                        x.Message.ToString().ToLower().Contains("timeout")) && _CommandTimeout <= int.MaxValue / 2)
                     {
                         _CommandTimeout *= 2; // doubles the timeout.
-                        // The output file is opened again in the same append mode, so with append
-                        // false a retry overwrites what the failed try wrote.
+                        // The output file is cut back to its length before the first try, so a
+                        // retry in append mode does not write the failed try's rows twice.
+                        if (File.Exists(fileName))
+                        {
+                            using (FileStream file = new FileStream(fileName, FileMode.Open, FileAccess.Write))
+                            {
+                                file.SetLength(length);
+                            }
+                        }
                         continue;
                     }
                     else
@@ -365,10 +378,11 @@ namespace Dravodor.DatabaseConverter.Scripts.MSSQL.Export
                                 }
                                 else
                                 {
-                                    // Other values use the thread culture. DBNull writes nothing,
-                                    // so nulls appear as empty fields. Text values are not quoted
-                                    // or escaped.
-                                    writer.Write(value);
+                                    // Other values are written in the invariant culture, so numbers
+                                    // keep a decimal point. DBNull writes nothing, so nulls appear
+                                    // as empty fields. Text values are quoted and escaped by the
+                                    // scripts that return them.
+                                    writer.Write(Convert.ToString(value, CultureInfo.InvariantCulture));
                                 }
 
                                 if (i + 1 != fieldCount)

@@ -1,6 +1,7 @@
 #region Using Directives
 
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 
@@ -181,7 +182,8 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Export
             catch (MySqlException e)
             {
                // NOTE: timeout
-               if (e.Number == -2 || e.Message.ToString().ToLower().Contains("timeout"))
+               // Retried while the doubled timeout still fits in an int; then the error is thrown.
+               if ((e.Number == -2 || e.Message.ToString().ToLower().Contains("timeout")) && _CommandTimeout <= int.MaxValue / 2)
                {
                   _CommandTimeout *= 2;
                   continue;
@@ -286,10 +288,10 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Export
                         }
                         else
                         {
-                           // Other values are written through their default ToString, so the text
-                           // follows the current culture and is not quoted. A comma inside a value
-                           // would shift the columns.
-                           sw.Write(value);
+                           // Other values are written in the invariant culture, so a number keeps
+                           // its decimal point and no comma shifts the columns; text values come
+                           // quoted and escaped from the scripts.
+                           sw.Write(Convert.ToString(value, CultureInfo.InvariantCulture));
                         }
                         if (i + 1 != columnCount)
                         {

@@ -143,6 +143,12 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
             // подключение с указанием базы
             db.Open();
          }
+         finally
+         {
+            // The check only needs the connection to open; both are closed here.
+            db.Dispose();
+            simplified.Dispose();
+         }
       }
 
       public void CreateTables()

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using Dravodor.FUIS.ActionProgress;
@@ -38,7 +39,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Export
 			string[] str = connectionString.Split(new[] { ';' });
 			foreach (string ts in str)
 			{
-				string[] subStr = ts.Split(new[] { '=' });
+				string[] subStr = ts.Split(new[] { '=' }, 2);
 				if (subStr.Length == 2)
 				{
 					string key = subStr[0].Trim();
@@ -167,8 +168,9 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Export
 				catch (OracleException e)
 				{
 					// A timeout doubles the command timeout and runs the whole export again on a
-					// new connection (300, 600, 1200 seconds and so on), with no limit on retries.
-					if (e.Number == -2 || e.Message.ToString().ToLower().Contains("timeout"))
+					// new connection (300, 600, 1200 seconds and so on), while the doubled value
+					// still fits in an int.
+					if ((e.Number == -2 || e.Message.ToString().ToLower().Contains("timeout")) && _CommandTimeout <= int.MaxValue / 2)
 					{
 						_CommandTimeout *= 2;
 						continue;
@@ -253,10 +255,10 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Export
 								}
 								else
 								{
-									// Other values are written with the current culture and are
-									// not quoted, so a comma inside a value or a decimal comma
-									// would shift the columns.
-									sw.Write(value);
+									// Other values are written in the invariant culture, so no
+									// decimal comma shifts the columns; text values come quoted
+									// and escaped from the scripts.
+									sw.Write(Convert.ToString(value, CultureInfo.InvariantCulture));
 								}
 
 								if (i + 1 != fieldCount)

@@ -53,12 +53,12 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 		private MainForm _WizardForm;
 		public Importer(string connectionString, string tempPath)
 		{
-			// Only "key=value" pieces with exactly one '=' are read, so a value that itself
-			// contains '=' or ';' is never picked up and later causes the missing-parameter error.
+			// Each "key=value" piece is split at its first '=', so a value may hold '=' but not
+			// ';'.
 			string[] str = connectionString.Split(new[] { ';' });
 			foreach (string ts in str)
 			{
-				string[] subStr = ts.Split(new[] { '=' });
+				string[] subStr = ts.Split(new[] { '=' }, 2);
 				if (subStr.Length == 2)
 				{
 					string key = subStr[0].Trim();
@@ -125,17 +125,29 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 				File.WriteAllBytes(tempFile, data);
 			}
 
-			// The arguments take the form user/password@datasource "@file", so sqlplus runs the
-			// extracted script; the call waits until sqlplus exits and does not read its exit
-			// code.
-			var arguments = string.Format("{0}/{1}@{2} \"@{3}\"", _IdUser, _Password, _DataSource, tempFile);
-
-			Process.Start("sqlplus.exe", arguments).WaitForExit();
+			_RunSqlPlus(tempFile);
 			try
 			{
 				File.Delete(tempFile);
 			}
 			catch { }
+		}
+
+		/// <summary>
+		/// sqlplus starts without a login and reads CONNECT user/password@datasource and @"file"
+		/// from its input, so the password is not on its command line; the call waits until
+		/// sqlplus exits and does not read its exit code.
+		/// </summary>
+		private void _RunSqlPlus(string scriptFile)
+		{
+			var startInfo = new ProcessStartInfo("sqlplus.exe", "/nolog") { UseShellExecute = false, RedirectStandardInput = true };
+			using (Process process = Process.Start(startInfo))
+			{
+				process.StandardInput.WriteLine("CONNECT {0}/{1}@{2}", _IdUser, _Password, _DataSource);
+				process.StandardInput.WriteLine("@\"{0}\"", scriptFile);
+				process.StandardInput.Close();
+				process.WaitForExit();
+			}
 		}
 
 		public void DropTables()
@@ -148,8 +160,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 				File.WriteAllBytes(tempFile, data);
 			}
 
-			var arguments = string.Format("{0}/{1}@{2} \"@{3}\"", _IdUser, _Password, _DataSource, tempFile);
-			Process.Start("sqlplus.exe", arguments).WaitForExit();
+			_RunSqlPlus(tempFile);
 			try
 			{
 				File.Delete(tempFile);

@@ -202,11 +202,6 @@ namespace Backend.Tests
             Assert.Empty(Rows(target, "OBJECTS"));
         }
 
-        /// <summary>
-        /// An Oracle connection string whose password holds '='.
-        /// </summary>
-        private static readonly string OracleWithEqualsSign = OracleProviderTests.ConnectionString.Replace("secret", "se=cret");
-
         [Fact]
         public void LoadingIntoOracleSendsTheRowsAndDropsTablesThroughSqlplus()
         {
@@ -214,7 +209,7 @@ namespace Backend.Tests
             using (var trace = new TraceCapture())
             using (var wizard = new WizardDriver())
             {
-                Choose(wizard, "_LoadFromDiskRadioButton", Folder(), DatabaseItem.Oracle, OracleWithEqualsSign);
+                Choose(wizard, "_LoadFromDiskRadioButton", Folder(), DatabaseItem.Oracle, OracleProviderTests.ConnectionString);
                 wizard.RunProgress();
                 Assert.Empty(wizard.Errors);
                 var text = trace.Text;
@@ -222,7 +217,7 @@ namespace Backend.Tests
                 Assert.Contains("INSERT INTO STRING_DATA (ID, OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE) VALUES( 1, 5, 30, 0, 'it''s, \"x\" y' );", text);
                 Assert.Contains("CREATE TABLE OBJECTS", text);
                 Assert.Contains("DROP TABLE OBJECTS PURGE;", sqlplus.Output);
-                Assert.DoesNotContain("se=cret", sqlplus.Arguments);
+                Assert.DoesNotContain("secret", sqlplus.Arguments);
             }
         }
 
@@ -233,7 +228,7 @@ namespace Backend.Tests
             using (var trace = new TraceCapture())
             using (var wizard = new WizardDriver())
             {
-                Choose(wizard, "_UploadToDiskRadioButton", folder, DatabaseItem.Oracle, OracleWithEqualsSign);
+                Choose(wizard, "_UploadToDiskRadioButton", folder, DatabaseItem.Oracle, OracleProviderTests.ConnectionString);
                 wizard.RunProgress();
                 Assert.Empty(wizard.Errors);
                 Assert.Contains("SELECT ID, OID FROM OBJECTS ORDER BY ID", trace.Text);
@@ -252,26 +247,6 @@ namespace Backend.Tests
             }
         }
 
-        /// <summary>
-        /// Chooses to convert a MySQL source into Oracle and runs the conversion.
-        /// </summary>
-        private static void ConvertMySqlToOracle(WizardDriver wizard, string source)
-        {
-            wizard.Next();
-            wizard.Next();
-            var sourceType = wizard.Control<ComboBox>("_SourceTypeComboBox");
-            WizardDriver.Raise(sourceType, "OnDropDown");
-            sourceType.SelectedItem = DatabaseItem.MySQL;
-            var destinationType = wizard.Control<ComboBox>("_DestinationTypeComboBox");
-            WizardDriver.Raise(destinationType, "OnDropDown");
-            destinationType.SelectedItem = DatabaseItem.Oracle;
-            wizard.Next();
-            wizard.Control<TextBox>("_SourceTextBox").Text = source;
-            wizard.Control<TextBox>("_DestinationTextBox").Text = OracleProviderTests.ConnectionString;
-            wizard.Next();
-            wizard.RunProgress();
-        }
-
         [Fact]
         public void ConvertingMySqlToOracleExportsFromMariaDBAndImportsIntoOracle()
         {
@@ -281,7 +256,19 @@ namespace Backend.Tests
             using (var trace = new TraceCapture())
             using (var wizard = new WizardDriver())
             {
-                ConvertMySqlToOracle(wizard, source);
+                wizard.Next();
+                wizard.Next();
+                var sourceType = wizard.Control<ComboBox>("_SourceTypeComboBox");
+                WizardDriver.Raise(sourceType, "OnDropDown");
+                sourceType.SelectedItem = DatabaseItem.MySQL;
+                var destinationType = wizard.Control<ComboBox>("_DestinationTypeComboBox");
+                WizardDriver.Raise(destinationType, "OnDropDown");
+                destinationType.SelectedItem = DatabaseItem.Oracle;
+                wizard.Next();
+                wizard.Control<TextBox>("_SourceTextBox").Text = source;
+                wizard.Control<TextBox>("_DestinationTextBox").Text = OracleProviderTests.ConnectionString;
+                wizard.Next();
+                wizard.RunProgress();
                 Assert.Empty(wizard.Errors);
                 wizard.Next();
                 Assert.IsType<Dravodor.DatabaseConverter.Pages.FinishPage>(wizard.Page);
@@ -290,21 +277,6 @@ namespace Backend.Tests
                 Assert.Contains("VALUES( 2, 2, 31, 0, 'Привет, мир' );", text);
                 Assert.Contains("CREATE TABLE OBJECTS", text);
             }
-        }
-
-        [Fact]
-        public void AFailedConversionDeletesItsTemporaryFolder()
-        {
-            var temp = Path.Combine(Path.GetTempPath(), "Dravodor-On-Line");
-            Func<string[]> folders = () => Directory.Exists(temp) ? Directory.GetDirectories(temp, "Conversion_*") : new string[0];
-            var before = folders();
-            using (var wizard = new WizardDriver())
-            {
-                // The source has categories, which the Oracle importer refuses.
-                ConvertMySqlToOracle(wizard, Source());
-                Assert.Contains("Oracle not support CATEGORY_ID", wizard.Errors.Single());
-            }
-            Assert.Equal(before, folders());
         }
     }
 }

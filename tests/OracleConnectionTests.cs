@@ -55,7 +55,11 @@ namespace Backend.Tests
             Assert.Equal(new[] { false, false }, _Connection.GetObjectsExistance(new[] { A, A }));
             Assert.Equal(ObjectResult.ObjectNotFound, _Connection.ChangeObjectOIDs(new[] { A }, new[] { B })[0]);
             Assert.Throws<ArgumentException>(() => _Connection.CopyObjectProperties(new[] { A }, new DS.OID[0], new UserPropertyTag[0]));
+            Assert.Empty(_Connection.GetObjectSizes());
+            Assert.Empty(_Connection.DeleteDeferredObjects(10));
             var text = _Trace.Text;
+            Assert.DoesNotContain("FROM BLOB_DATA DATA", text);
+            Assert.Contains("UPPER(OID) LIKE 'DEADF00D%'", text);
             Assert.Contains("SELECT OID FROM OBJECTS WHERE OID IN( 'AAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAAA')", text);
             Assert.Contains(":o1 Char = BBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBBB", text);
         }
@@ -66,6 +70,11 @@ namespace Backend.Tests
             var value = new DS.TPropertyValue();
             value.SetlVal(42);
             var property = new UserProperty { UserTag = User(IntTag), Value = value };
+            Assert.Equal(ObjectResult.NotExistentObject, _Connection.WriteObjectProperties(new[] { A }, new[] { new[] { property } }, false)[0].ObjectResult);
+            Assert.DoesNotContain("INT_DATA", _Trace.Text);
+            var noReferences = new DS.TPropertyValue();
+            noReferences.SetMVoidVal(null);
+            _Connection.WriteObjectProperties(new[] { UserPropertyTag.DefaultUserOID }, new[] { new[] { new UserProperty { UserTag = User(ReferenceTag), Value = noReferences } } }, false);
             var result = _Connection.WriteObjectProperties(new[] { A }, new[] { new[] { property } }, true);
             Assert.Equal(PropertyResult.CreateProperty, result[0].PropertyResults[0]);
             var text = _Trace.Text;
@@ -83,6 +92,15 @@ namespace Backend.Tests
             var read = _Connection.GetObjectProperties(new[] { A, UserPropertyTag.DefaultUserOID }, User(IntTag));
             Assert.Null(read[0]);
             Assert.Equal(PropertyType.Error, read[1][0].PropertyTag.Type);
+
+            // The same object twice: an unknown one in the tag lookups and the deletion (once
+            // without tags), the root with two different tag lists.
+            Assert.Equal(new DS.TPropertyTag[2][], _Connection.GetObjectContainerPropertyTags(new[] { A, A }));
+            Assert.Equal(new UserPropertyTag[2][], _Connection.GetObjectSimplePropertyTags(new[] { A, A }));
+            Assert.Equal(ObjectResult.ObjectNotFound, _Connection.DeleteObjectProperties(new[] { A, B }, new[] { new[] { User(IntTag) }, null })[0].ObjectResult);
+            var root = UserPropertyTag.DefaultUserOID;
+            _Connection.GetObjectProperties(new[] { root, root }, new[] { new[] { User(IntTag) }, new[] { User(BinaryTag) } });
+            Assert.Contains(string.Format("FROM BLOB_DATA TDATA WHERE TDATA.OBJECTS_ID IN (0) AND TDATA.TAGID IN ({0})", BinaryTag.ToInt32()), _Trace.Text);
         }
 
         [Fact]
@@ -93,6 +111,12 @@ namespace Backend.Tests
             _Connection.GetObjectProperties(new[] { root }, User(perUserTag));
             _Connection.GetObjectProperties(new[] { root }, new[] { new[] { User(perUserTag) } });
             var query = string.Format("FROM INT_DATA TDATA WHERE TDATA.OBJECTS_ID IN (0) AND TDATA.TAGID IN ({0})  AND OBJECTS_USER_ID = 0 ;", perUserTag.ToInt32());
+            Assert.Equal(2, _Trace.Text.Split(new[] { query }, StringSplitOptions.None).Length - 1);
+
+            var perUserReference = PropertyTag.FromInt32((0x8005 << 16) | unchecked((ushort)(PropertyType.MU | PropertyType.OID)));
+            _Connection.GetObjectProperties(new[] { root }, User(perUserReference));
+            _Connection.GetObjectProperties(new[] { root }, new[] { new[] { User(perUserReference) } });
+            query = string.Format("(SELECT OID FROM OBJECTS WHERE ID = TDATA.VALUE) VALUE FROM RELATION_DATA TDATA WHERE TDATA.OBJECTS_ID IN (0) AND TDATA.TAGID IN ({0})", perUserReference.ToInt32());
             Assert.Equal(2, _Trace.Text.Split(new[] { query }, StringSplitOptions.None).Length - 1);
         }
 
@@ -106,7 +130,12 @@ namespace Backend.Tests
             var added = _Connection.AddObjectReferences(new[] { root }, new[] { new[] { ReferenceTag } }, new[] { new[] { new[] { root } } });
             Assert.Equal(PropertyResult.S_OK, added[0].PropertyResultsArray[0][0]);
             _Connection.GetObjectProperties(new[] { root }, new[] { new[] { User(ReferenceTag) } });
+            // Onto the same parent and tag, and onto a tag that holds no references: the source
+            // rows stay.
+            _Connection.MoveObjectReferences(new[] { root }, new[] { ReferenceTag }, new[] { root }, new[] { ReferenceTag }, new[] { new[] { root } });
+            Assert.Equal(ObjectResult.E_FAILED, _Connection.MoveObjectReferences(new[] { root }, new[] { ReferenceTag }, new[] { root }, new[] { IntTag }, new[] { new[] { root } })[0].ObjectResult);
             var text = _Trace.Text;
+            Assert.DoesNotContain("DELETE FROM RELATION_DATA", text);
             Assert.Contains(string.Format("INSERT INTO RELATION_DATA(OBJECTS_ID, TAGID, VALUE, ID) VALUES(0, {0}, 0, SQ_RELATION_DATA.NEXTVAL);", ReferenceTag.ToInt32()), text);
             Assert.Contains(string.Format("(SELECT OID FROM OBJECTS WHERE ID = TDATA.VALUE) VALUE FROM RELATION_DATA TDATA WHERE TDATA.OBJECTS_ID IN (0) AND TDATA.TAGID IN ({0})", ReferenceTag.ToInt32()), text);
             Assert.Contains(string.Format("WHERE R.TAGID IN ({0}) AND (O.ID > 5) ORDER BY O.OID", ReferenceTag.ToInt32()), text);

@@ -15,6 +15,7 @@ namespace Backend.Tests
         [Fact]
         public void ProviderStartChecksSchemaAndOpensConnection()
         {
+            using (var sqlplus = new SqlplusRecorder())
             using (var trace = new TraceCapture())
             {
                 using (var provider = new Provider(ConnectionString, false))
@@ -30,6 +31,7 @@ namespace Backend.Tests
                 Assert.DoesNotContain("INSERT INTO OBJECTS", text);
                 Assert.Contains("select count(*) from user_tables where table_name = 'DUROID'", text);
                 Assert.Contains("BEGIN JalmeZo.Validate; END;", text);
+                Assert.DoesNotContain("secret", sqlplus.Arguments);
             }
         }
 

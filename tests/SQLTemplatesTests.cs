@@ -23,6 +23,17 @@ namespace Backend.Tests
         }
 
         [Fact]
+        public void ParameterValuesAreNotSubstitutedAgain()
+        {
+            var script = string.Join("\n",
+                "-- BEGIN TEMPLATE Pair(a, b)",
+                "SELECT a, b FROM DUAL;",
+                "-- END TEMPLATE",
+                "-- INSTANTIATE TEMPLATE Pair(b, 1)");
+            Assert.Equal("SELECT b, 1 FROM DUAL;" + NL + NL, SQLTemplates.Process(script));
+        }
+
+        [Fact]
         public void TemplateCannotBeInstantiatedInsideItsOwnDefinition()
         {
             var script = string.Join("\n",

@@ -64,10 +64,11 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle {
 			// fans each returned row out to every position that asked for it.
 			Dictionary<int, List<int>> directmap = new Dictionary<int, List<int>>();
 			for(int i = 0; i < objectOIDs.Length; i++) {
-				int id = objectIDs[objectOIDs[i]];
+				int id;
 				// A negative ID means the OID was not found; removing it keeps it out of the IN
-				// list, and its position stays null in the result.
-				if(id < 0) {
+				// list, and its position stays null in the result. A repeated OID that was
+				// removed at its first position is skipped the same way.
+				if(!objectIDs.TryGetValue(objectOIDs[i], out id) || id < 0) {
 					objectIDs.Remove(objectOIDs[i]);
 					continue;
 				}
@@ -283,9 +284,10 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle {
 		}
 
 		/// <summary>
-		/// Picks up to count non-zero IDs that are missing from either side of RELATION_DATA,
-		/// meaning they are not an owner or not a target; the UNION ALL is made distinct first and
-		/// ROWNUM is applied afterwards.
+		/// Picks up to count non-zero IDs marked by MarkObjectsToDeferredDelete (their OID starts
+		/// with DEADF00D) that are missing from either side of RELATION_DATA, meaning they are not
+		/// an owner or not a target; the UNION ALL is made distinct first and ROWNUM is applied
+		/// afterwards.
 		/// </summary>
 		public bool[] DeleteDeferredObjects(int count) {
 			string query = string.Format(
@@ -303,6 +305,8 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle {
 					WHERE
 						ID != 0
 					AND
+						UPPER(OID) LIKE 'DEADF00D%'
+					AND
 						ID NOT IN (SELECT OBJECTS_ID FROM RELATION_DATA)
 				UNION ALL
 				SELECT 
@@ -311,6 +315,8 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle {
 						OBJECTS
 					WHERE
 						ID != 0
+					AND
+						UPPER(OID) LIKE 'DEADF00D%'
 					AND
 						ID NOT IN (SELECT VALUE FROM RELATION_DATA)
 				) T1

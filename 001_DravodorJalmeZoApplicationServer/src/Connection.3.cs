@@ -753,9 +753,10 @@ AND
             }
 
             // Only objects found for the first time at this level go into the next round. When
-            // none are new, the walk ends.
+            // none are new, or this was the last level the limit allows, the walk ends; each
+            // round lowers the limit by one, so a limit of 0 or less sets none.
             OID[] nestedOIDs = Sets.GetKeyArray(childrenObjects);
-            if (nestedOIDs.Length == 0)
+            if (nestedOIDs.Length == 0 || deepLevelLimit == 1)
             {
                 return result;
             }

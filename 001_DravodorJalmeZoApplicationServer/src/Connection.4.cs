@@ -288,7 +288,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
 					removeDuplicatesSet[item] = null;
 				}
 
-				return result.ToArray();
+				return removeDuplicatesSet.Keys.ToArray();
 			}
 		}
 
@@ -428,16 +428,17 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             var removeQuery = new StringBuilder();
             for (int i = 0; i < objectOIDs.Length; i++)
             {
+                // An entry with a null tag array was not resolved, so it is skipped first.
+                var userPropertyTag = userPropertyTags[i];
+                if (userPropertyTag == null)
+                {
+                    continue;
+                }
+
                 var objectID = objectsIDs[objectOIDs[i]];
                 if (objectID < 0)
                 {
                     result[i].ObjectResult = ObjectResult.ObjectNotFound;
-                    continue;
-                }
-
-                var userPropertyTag = userPropertyTags[i];
-                if (userPropertyTag == null)
-                {
                     continue;
                 }
 
@@ -645,14 +646,16 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             foreach (var pair in tagTypeToTagIDs)
             {
                 string valueColumn = @"TDATA.VALUE";
-                if (pair.Key == PropertyType.OID || pair.Key == PropertyType.MVOID)
+                // The MU flag is stripped, so per-user types get the same value column.
+                short valueType = PropertyTag.TypeRemoveMUFlag(pair.Key);
+                if (valueType == PropertyType.OID || valueType == PropertyType.MVOID)
                 {
                     // OID values are stored as object IDs and are turned back into OID strings by
                     // a subquery. An ID with no matching object yields NULL, which becomes an
                     // Error later.
                     valueColumn = @"(SELECT OID FROM OBJECTS WHERE ID = TDATA.VALUE) VALUE";
                 }
-                if (pair.Key == PropertyType.Binary)
+                if (valueType == PropertyType.Binary)
                 {
                     // Binary values larger than 4 MB (4 * 1024 * 1024 bytes) are read as NULL,
                     // which the fill step reports as an Error.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Data;
 using Dravodor.TemplateLibrary;
@@ -54,8 +55,9 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                 result[oidIndex] = new DS.ObjectProperty[userPropertyTags[oidIndex].Length];
                 List<int> objectIndexesList;
                 // The same object can appear several times in the request. Only its first position
-                // builds the queries. Later positions are added to objectIndexesList and are
-                // filled from the same rows, using the tag list of the first occurrence.
+                // builds the queries. Later positions that ask for the same tags are added to
+                // objectIndexesList and filled from the same rows; one with other tags is read on
+                // its own.
                 if (!objectIndexes.TryGetValue(oidID, out objectIndexesList))
                 {
                     Dictionary<int, List<int>> objectOnTagIndexesDictionary;
@@ -97,13 +99,15 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                     foreach (KeyValuePair<short, StringBuilder> typedTag in typedTags)
                     {
                         string readValueQueryPart = "TDATA.VALUE";
-                        // For these two tag types the stored value is an internal object ID, and
-                        // the subquery turns it back into the OID the caller expects.
-                        if ((typedTag.Key == 3840) || (typedTag.Key == 7936))
+                        // For these two tag types, with or without the MU flag, the stored value is
+                        // an internal object ID, and the subquery turns it back into the OID the
+                        // caller expects.
+                        short valueType = PropertyTag.TypeRemoveMUFlag(typedTag.Key);
+                        if ((valueType == 3840) || (valueType == 7936))
                         {
                             readValueQueryPart = "(SELECT OID FROM OBJECTS WHERE ID = TDATA.VALUE) VALUE";
                         }
-                        else if (typedTag.Key == 258)
+                        else if (valueType == 258)
                         {
                             // Binary values longer than 4 MiB (1024 * 1024 * 4 = 4194304 bytes)
                             // come back as NULL, so large blobs are not loaded here.
@@ -135,9 +139,13 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                         }
                     }
                 }
-                else
+                else if (userPropertyTags[oidIndex].SequenceEqual(userPropertyTags[objectIndexesList[0]]))
                 {
                     objectIndexesList.Add(oidIndex);
+                }
+                else
+                {
+                    result[oidIndex] = GetObjectProperties(new[] { objectOIDs[oidIndex] }, new[] { userPropertyTags[oidIndex] })[0];
                 }
             }
             // This runs the last, partly filled batch. If nothing was queued, the empty query
@@ -218,9 +226,8 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
         }
 
         /// <summary>
-        /// Parents are marked 0 and references -2 before resolving, and both markers are negative.
-        /// An OID that is both a parent and a reference keeps the -2 written last until it is
-        /// resolved. This also sizes PropertyResultsArray to the shape of referenceOIDs, so later
+        /// Parents are marked 0 and references -2 before resolving; _ResolveOIDIDs then replaces
+        /// every marker with the object's ID, or -1 for an OID not in OBJECTS. This also sizes PropertyResultsArray to the shape of referenceOIDs, so later
         /// code can index it without checks.
         /// </summary>
         private Dictionary<DS.OID, int> ResolveReferenceOIDs(DS.OID[] parentOIDs, DS.OID[][][] referenceOIDs, ObjectModificationResult2[] resultToAllcoate)
@@ -563,6 +570,18 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                 DS.OID[] moveObjects = objectsToMoveArray[index];
                 Dictionary<int, object> objectsIDsToDelete = new Dictionary<int, object>();
                 result[index].PropertyResults = new PropertyResult[moveObjects.Length];
+                // A move onto the same parent and tag changes nothing, and a destination tag that
+                // cannot hold references (the types AddObjectReferences accepts) would lose them:
+                // neither deletes the source rows.
+                if ((sourceID == destinationID) && (sourceTag == destinationTag))
+                {
+                    continue;
+                }
+                if ((destinationContainerTags[index].Type != 3840) && (destinationContainerTags[index].Type != 7936))
+                {
+                    result[index].ObjectResult = ObjectResult.E_FAILED;
+                    continue;
+                }
                 for (int index1 = 0; index1 < moveObjects.Length; index1++)
                 {
                     int moveID = oidIDs[moveObjects[index1]];

@@ -170,6 +170,10 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             for (int propertyIndex = 0; propertyIndex < objectOIDs.Length; propertyIndex++)
             {
                 int objId = objIdsDictionary[objectOIDs[propertyIndex]];
+                // Without creation, an object that was not found has no id to hold properties, so
+                // they are neither selected nor written.
+                if (!createObjectIfNotExist && objId < 0)
+                    continue;
 
                 // Here propertyIndex is the object index into objectOIDs; p is the property index
                 // within that object.
@@ -251,6 +255,8 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                 for (int propertyIndex = 0; propertyIndex < objectOIDs.Length; propertyIndex++)
                 {
                     int objId = objIdsDictionary[objectOIDs[propertyIndex]];
+                    if (!createObjectIfNotExist && objId < 0)
+                        continue;
 
                     // A slot that already has a PropertyResults array keeps that array. Otherwise
                     // a new one is sized to match the properties of this object.
@@ -484,8 +490,9 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                                     {
                                         // Every element must resolve to an existing object. The
                                         // first unresolved one throws, after the earlier elements
-                                        // have already been appended and possibly sent.
-                                        foreach (OID oid in userPropertiesArray[propertyIndex][p].Value.GetMVoidVal())
+                                        // have already been appended and possibly sent. A null
+                                        // array holds no elements.
+                                        foreach (OID oid in userPropertiesArray[propertyIndex][p].Value.GetMVoidVal() ?? new OID[0])
                                         {
                                             int valUserId = uidDictionary[oid];
                                             if (valUserId < 0)
@@ -1004,8 +1011,9 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                                         }
                                         // Deletes and inserts share one command stream. If the
                                         // text is sent between them, the deletes have already gone
-                                        // to the server before the inserts.
-                                        foreach (OID oid in userPropertiesArray[propertyIndex][p].Value.GetMVoidVal())
+                                        // to the server before the inserts. A null array inserts
+                                        // nothing.
+                                        foreach (OID oid in userPropertiesArray[propertyIndex][p].Value.GetMVoidVal() ?? new OID[0])
                                         {
                                             int valUserId = uidDictionary[oid];
                                             if (valUserId < 0)

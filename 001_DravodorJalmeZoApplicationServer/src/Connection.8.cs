@@ -488,7 +488,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
 
         private static void AddIDParameter(OracleCommand Command, string Name, long ID)
         {
-            OracleParameter Parameter = new OracleParameter(Name, OracleDbType.Long);
+            OracleParameter Parameter = new OracleParameter(Name, OracleDbType.Int64);
             Parameter.Value = ID;
             Command.Parameters.Add(Parameter);
         }

@@ -255,12 +255,13 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                         var oidString = reader.IsDBNull(0) ? DS.OIDExtensions.ToStringRepresentation(Converters.OID.Unspecified) : reader.GetString(0);
                         var indexes = OIDsMap[oidString];
                         // ACL.ID is null from the outer join when the object has no ACL row yet,
-                        // which means an insert is needed. Otherwise the row exists and is
-                        // updated. updateIDs is used only as a set of indexes, so its values stay
-                        // null.
+                        // which means an insert is needed: one row, from the last position of that
+                        // OID, as the updates leave the last value. Otherwise the row exists and
+                        // is updated. updateIDs is used only as a set of indexes, so its values
+                        // stay null.
                         if (reader.IsDBNull(2))
                         {
-                            insertIDs.AddRange(indexes);
+                            insertIDs.Add(indexes[indexes.Count - 1]);
                         }
                         else
                         {
@@ -354,8 +355,16 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             _DatabaseConnection.Open();
             _DatabaseConnection.Disposed += _DatabaseConnection_Disposed;
             // Runs after Open, because resolving the user's ID queries the database through this
-            // connection.
-            SetUserOIDID();
+            // connection, which is closed again if that fails.
+            try
+            {
+                SetUserOIDID();
+            }
+            catch
+            {
+                _DatabaseConnection.Dispose();
+                throw;
+            }
         }
 
         void _DatabaseConnection_Disposed(object sender, EventArgs e)
@@ -578,6 +587,11 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
         long[] _GetObjectSizes(params DS.OID[] objectOIDs)
         {
             var result = new long[objectOIDs.Length];
+            // No OIDs give no query, because an empty IN ( ) is invalid SQL.
+            if (objectOIDs.Length == 0)
+            {
+                return result;
+            }
             var OIDIDs = ResolveOIDs(objectOIDs);
             var selectStatement = new StringBuilder();
             var OIDIDIndex = new Dictionary<int, List<int>>();
@@ -636,9 +650,8 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                             {
                                 foreach (var index in OIDIDIndex[(int) reader.GetDecimal(0)])
                                 {
-                                    // Each per-table sum is narrowed to int before it is added to
-                                    // the long total.
-                                    result[index] += (int) reader.GetDecimal(1);
+                                    // Each per-table sum is added to the long total as a long.
+                                    result[index] += (long) reader.GetDecimal(1);
                                 }
                             }
                         }
@@ -685,10 +698,11 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             var oidIDToIndexes = new Dictionary<int, List<int>>();
             for (int index = 0; index < objectOIDs.Length; index++)
             {
-                var currentID = oidIDs[objectOIDs[index]];
+                int currentID;
                 // A negative ID marks an OID that could not be resolved. It is removed so it stays
-                // out of the IN list, and its result slot stays null.
-                if (currentID < 0)
+                // out of the IN list, and its result slot stays null; a repeat of a removed OID is
+                // skipped the same way.
+                if (!oidIDs.TryGetValue(objectOIDs[index], out currentID) || currentID < 0)
                 {
                     oidIDs.Remove(objectOIDs[index]);
                     continue;

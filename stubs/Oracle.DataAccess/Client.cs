@@ -15,7 +15,7 @@ namespace Oracle.DataAccess.Client
 {
     public enum OracleDbType
     {
-        Blob, Char, Int16, Int32, Long, NVarchar2, RefCursor, Varchar2
+        Blob, Char, Int16, Int32, Int64, NVarchar2, RefCursor, Varchar2
     }
 
     public enum OracleCollectionType

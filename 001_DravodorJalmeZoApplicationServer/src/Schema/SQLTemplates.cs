@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle.Schema
 {
@@ -43,11 +44,11 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle.Schema
                         String.Format(
                             "Невозможно инстанцировать SQL шаблон {0}, так как не задано нужное количество аргументов.", this));
 
-                var sb = new StringBuilder(Body);
-                for (Int32 i = 0; i < Parameters.Length; i++)
-                    sb = sb.Replace(Arguments[i], "36ED61A109084f5b9AFBB96BCF368EA3" + Parameters[i]);
-                sb = sb.Replace("36ED61A109084f5b9AFBB96BCF368EA3", String.Empty);
-                return sb.ToString();
+                // One pass over the body: each argument name found is replaced by its parameter and
+                // the inserted text is not scanned again. Where several names match at one place,
+                // the one declared first wins.
+                var pattern = String.Join("|", Array.ConvertAll(Arguments, Regex.Escape));
+                return Regex.Replace(Body, pattern, m => Parameters[Array.IndexOf(Arguments, m.Value)]);
             }
         }
 

@@ -227,8 +227,9 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
 
         /// <summary>
         /// Parents are marked 0 and references -2 before resolving; _ResolveOIDIDs then replaces
-        /// every marker with the object's ID, or -1 for an OID not in OBJECTS. This also sizes PropertyResultsArray to the shape of referenceOIDs, so later
-        /// code can index it without checks.
+        /// every marker with the object's ID, or -1 for an OID not in OBJECTS. This also sizes
+        /// PropertyResultsArray to the shape of referenceOIDs, so later code can index it without
+        /// checks.
         /// </summary>
         private Dictionary<DS.OID, int> ResolveReferenceOIDs(DS.OID[] parentOIDs, DS.OID[][][] referenceOIDs, ObjectModificationResult2[] resultToAllcoate)
         {

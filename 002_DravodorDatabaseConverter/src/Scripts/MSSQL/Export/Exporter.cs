@@ -226,9 +226,16 @@ namespace Dravodor.DatabaseConverter.Scripts.MSSQL.Export
                 throw new InvalidDataException(queryFile);
             }
 
+            // Despite the name, this holds the .txt file name. Example:
+            // BLOB_IGNORE_BODY_TAG.sql becomes BLOB.txt, so both script variants write the
+            // same file.
+            string filenameWithoutExtension = Path.GetFileNameWithoutExtension(queryFile) + ".txt";
+            filenameWithoutExtension = filenameWithoutExtension.Replace("_IGNORE_BODY_TAG", "");
+
+            string fileName = Path.Combine(_TempPath, filenameWithoutExtension);
+
             // A retry must not keep the rows that a failed try appended, so the file's length
             // before the first try is kept.
-            string fileName = Path.Combine(_TempPath, Path.GetFileNameWithoutExtension(queryFile).Replace("_IGNORE_BODY_TAG", "") + ".txt");
             long length = append && File.Exists(fileName) ? new FileInfo(fileName).Length : 0;
 
             // Repeats the whole export on a fresh connection until it ends without a timeout, as
@@ -240,7 +247,7 @@ namespace Dravodor.DatabaseConverter.Scripts.MSSQL.Export
                     using (SqlConnection connection = new SqlConnection(_ConnectionString))
                     {
                         connection.Open();
-                        _ExecuteCommand(connection, script, queryFile, tableName, append);
+                        _ExecuteCommand(connection, script, fileName, tableName, append);
                     }
                 }
                 catch (SqlException x)
@@ -307,7 +314,7 @@ namespace Dravodor.DatabaseConverter.Scripts.MSSQL.Export
         /// Returns without writing when the wizard is cancelled. Cancelling mid-read leaves a
         /// partial file.
         /// </summary>
-        private void _ExecuteCommand(SqlConnection connection, string script, string queryFile, string tableName, bool append)
+        private void _ExecuteCommand(SqlConnection connection, string script, string fileName, string tableName, bool append)
         {
             if (_WizardForm != null && _WizardForm.Cancelled)
             {
@@ -334,14 +341,6 @@ namespace Dravodor.DatabaseConverter.Scripts.MSSQL.Export
 
                 using (SqlDataReader reader = command.ExecuteReader())
                 {
-                    // Despite the name, this holds the .txt file name. Example:
-                    // BLOB_IGNORE_BODY_TAG.sql becomes BLOB.txt, so both script variants write the
-                    // same file.
-                    string filenameWithoutExtension = Path.GetFileNameWithoutExtension(queryFile) + ".txt";
-                    filenameWithoutExtension = filenameWithoutExtension.Replace("_IGNORE_BODY_TAG", "");
-
-                    string fileName = Path.Combine(_TempPath, filenameWithoutExtension);
-
                     Int64 recordCount = 0;
 
                     using (StreamWriter writer = new StreamWriter(fileName, append) { NewLine = "\r\n" }) // lines end with CR LF, as the importers read them

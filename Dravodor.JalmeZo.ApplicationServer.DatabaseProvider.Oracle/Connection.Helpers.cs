@@ -150,13 +150,13 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             public int[] Tags;
             public DS.TPropertyTag[] PropertyTags;
             public DS.OID[] Users;
-            public Index2[] TagsIndeces;
-            public struct Index2
+            public TwoDimensionIndex[] TagsIndeces;
+            public struct TwoDimensionIndex
             {
                 public readonly int ObjectIndex;
                 public readonly int PropertyIndex;
 
-                public Index2(int objectIndex, int propertyIndex)
+                public TwoDimensionIndex(int objectIndex, int propertyIndex)
                 {
                     this.ObjectIndex = objectIndex;
                     this.PropertyIndex = propertyIndex;
@@ -217,13 +217,13 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             var valuesCollection = map.Values;
             SplittenUserTags[] values = new SplittenUserTags[valuesCollection.Count];
             valuesCollection.CopyTo(values, 0);
-            foreach (SplittenUserTags tags2 in values)
+            foreach (SplittenUserTags group in values)
             {
-                var arraySize = tags2.Count;
-                Array.Resize(ref tags2.Indeces, arraySize);
-                Array.Resize(ref tags2.Users, arraySize);
-                Array.Resize(ref tags2.Tags, arraySize);
-                Array.Resize(ref tags2.PropertyTags, arraySize);
+                var arraySize = group.Count;
+                Array.Resize(ref group.Indeces, arraySize);
+                Array.Resize(ref group.Users, arraySize);
+                Array.Resize(ref group.Tags, arraySize);
+                Array.Resize(ref group.PropertyTags, arraySize);
             }
             return values;
         }
@@ -248,15 +248,15 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                 if (tags == null)
                     continue;
 
-                foreach (var tags2 in SplitUserTags(tags, typeMask))
+                foreach (var splittenTags in SplitUserTags(tags, typeMask))
                 {
                     List<ClassifiedObject> list;
-                    if (!map.ContainsKey(tags2.Type))
-                        map[tags2.Type] = list = new List<ClassifiedObject>(tags.Length);
+                    if (!map.ContainsKey(splittenTags.Type))
+                        map[splittenTags.Type] = list = new List<ClassifiedObject>(tags.Length);
                     else
-                        list = map[tags2.Type];
+                        list = map[splittenTags.Type];
 
-                    list.Add(new ClassifiedObject(i, tags2));
+                    list.Add(new ClassifiedObject(i, splittenTags));
                 }
             }
 
@@ -266,38 +266,38 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             foreach (var pair in map)
             {
                 Int16 type = pair.Key;
-                List<ClassifiedObject> victims = pair.Value;
-                int victimsCount = victims.Count;
+                List<ClassifiedObject> classifiedObjects = pair.Value;
+                int classifiedObjectsCount = classifiedObjects.Count;
                 SplittenObjectsUserTags objectsTags = new SplittenObjectsUserTags
                 {
                     Type = type,
-                    ObjectsCount = victimsCount,
-                    ObjectsIndeces = new int[victimsCount],
-                    Ranks = new int[victimsCount]
+                    ObjectsCount = classifiedObjectsCount,
+                    ObjectsIndeces = new int[classifiedObjectsCount],
+                    Ranks = new int[classifiedObjectsCount]
                 };
-                int victimsPointer = 0;
+                int classifiedObjectsPointer = 0;
                 int tagsCount = 0;
-                foreach (var victim in victims)
+                foreach (var classifiedObject in classifiedObjects)
                 {
-                    objectsTags.Ranks[victimsPointer] = victim.SplittenUserTags.Count;
-                    tagsCount += victim.SplittenUserTags.Count;
-                    objectsTags.ObjectsIndeces[victimsPointer] = victim.Index;
-                    victimsPointer++;
+                    objectsTags.Ranks[classifiedObjectsPointer] = classifiedObject.SplittenUserTags.Count;
+                    tagsCount += classifiedObject.SplittenUserTags.Count;
+                    objectsTags.ObjectsIndeces[classifiedObjectsPointer] = classifiedObject.Index;
+                    classifiedObjectsPointer++;
                 }
                 objectsTags.TagsCount = tagsCount;
                 objectsTags.Tags = new int[tagsCount];
                 objectsTags.PropertyTags = new DS.TPropertyTag[tagsCount];
                 objectsTags.Users = new DS.OID[tagsCount];
-                objectsTags.TagsIndeces = new SplittenObjectsUserTags.Index2[tagsCount];
-                // The flat arrays are filled in the same victim order as Ranks. A consumer can
+                objectsTags.TagsIndeces = new SplittenObjectsUserTags.TwoDimensionIndex[tagsCount];
+                // The flat arrays are filled in the same object order as Ranks. A consumer can
                 // walk them by summing Ranks, so the two loops must stay in the same order.
                 int pointer = 0;
-                foreach (var victim in victims)
+                foreach (var classifiedObject in classifiedObjects)
                 {
-                    SplittenUserTags tags = victim.SplittenUserTags;
+                    SplittenUserTags tags = classifiedObject.SplittenUserTags;
                     for (int i = 0; i < tags.Count; i++)
                     {
-                        objectsTags.TagsIndeces[pointer] = new SplittenObjectsUserTags.Index2(victim.Index, tags.Indeces[i]);
+                        objectsTags.TagsIndeces[pointer] = new SplittenObjectsUserTags.TwoDimensionIndex(classifiedObject.Index, tags.Indeces[i]);
                         objectsTags.Tags[pointer] = tags.Tags[i];
                         objectsTags.PropertyTags[pointer] = tags.PropertyTags[i];
                         objectsTags.Users[pointer] = tags.Users[i];
@@ -762,13 +762,13 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
         /// Yields streams in _ObjectOIDs order by looking each one up. An OID missing from the map
         /// throws KeyNotFoundException from Current.
         /// </summary>
-        private class StreamEnumerable2 : IEnumerable<Stream>
+        private class StreamOnObjectEnumerable : IEnumerable<Stream>
         {
             private readonly DS.OID[] _ObjectOIDs;
 
             private readonly Dictionary<DS.OID, Stream> _StreamOnObject;
 
-            public StreamEnumerable2(DS.OID[] objectOIDs, Dictionary<DS.OID, Stream> streamOnObject)
+            public StreamOnObjectEnumerable(DS.OID[] objectOIDs, Dictionary<DS.OID, Stream> streamOnObject)
             {
                 _ObjectOIDs = objectOIDs;
                 _StreamOnObject = streamOnObject;
@@ -777,7 +777,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             public IEnumerator<Stream> GetEnumerator()
             {
 
-                return new StreamEnumerator2(_ObjectOIDs, _StreamOnObject);
+                return new StreamOnObjectEnumerator(_ObjectOIDs, _StreamOnObject);
             }
 
             System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
@@ -785,14 +785,14 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                 return this.GetEnumerator();
             }
 
-            private class StreamEnumerator2 : IEnumerator<Stream>
+            private class StreamOnObjectEnumerator : IEnumerator<Stream>
             {
                 private int _CurrentIndex;
 
                 private DS.OID[] _ObjectOIDs;
                 private Dictionary<DS.OID, Stream> _StreamOnObject;
 
-                public StreamEnumerator2(DS.OID[] objectOIDs, Dictionary<DS.OID, Stream> streamOnObject)
+                public StreamOnObjectEnumerator(DS.OID[] objectOIDs, Dictionary<DS.OID, Stream> streamOnObject)
                 {
                     _CurrentIndex = -1;
                     _ObjectOIDs = objectOIDs;

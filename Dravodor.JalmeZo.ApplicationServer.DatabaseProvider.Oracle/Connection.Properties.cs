@@ -351,7 +351,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
 						// The user ID is not part of this filter, so the tag is removed for every
 						// user of that object.
 						removeQuery.AppendFormat("DELETE FROM {0} WHERE OBJECTS_ID = {1} AND TAGID = {2};",
-								tableName, objectOIDsToID[objectOIDs[i]], (int)PropertyTag.ToInt32(userPropertyTags[i][j].Tag));
+								tableName, objectOIDsToID[objectOIDs[i]], PropertyTag.ToInt32(userPropertyTags[i][j].Tag));
 
 						removeQuery.AppendLine();
 

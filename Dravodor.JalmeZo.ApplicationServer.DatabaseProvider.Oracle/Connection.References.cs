@@ -103,11 +103,11 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                         // an internal object ID, and the subquery turns it back into the OID the
                         // caller expects.
                         short valueType = PropertyTag.TypeRemoveMUFlag(typedTag.Key);
-                        if ((valueType == 3840) || (valueType == 7936))
+                        if ((valueType == PropertyType.OID) || (valueType == PropertyType.MVOID))
                         {
                             readValueQueryPart = "(SELECT OID FROM OBJECTS WHERE ID = TDATA.VALUE) VALUE";
                         }
-                        else if (valueType == 258)
+                        else if (valueType == PropertyType.Binary)
                         {
                             // Binary values longer than 4 MiB (1024 * 1024 * 4 = 4194304 bytes)
                             // come back as NULL, so large blobs are not loaded here.
@@ -118,7 +118,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                         string userIDIndexKey = string.Empty;
                         // When the top bit of the tag type is set, the property is stored per
                         // user, so only rows of the current user (_UserOIDID) are read.
-                        if ((typedTag.Key & -32768) != 0)
+                        if ((typedTag.Key & PropertyType.MU) != 0)
                         {
                             userIDIndexKey = string.Format(" AND OBJECTS_USER_ID = {0}", _UserOIDID);
                         }
@@ -317,13 +317,13 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                         short referenceTagType = containerPropertyTags[index][index1].Type;
                         // A tag of this type accepts a reference only when exactly one OID is
                         // given for it. Otherwise the whole list is E_INVALID_TYPE.
-                        if (referenceTagType == 3840)
+                        if (referenceTagType == PropertyType.OID)
                         {
                             referenceInfo.Result = (referenceOIDs.Length == 1) ? PropertyResult.S_OK : PropertyResult.E_INVALID_TYPE;
                             continue;
                         }
                         // This tag type accepts any number of references.
-                        if (referenceTagType == 7936)
+                        if (referenceTagType == PropertyType.MVOID)
                         {
                             referenceInfo.Result = PropertyResult.S_OK;
                             continue;
@@ -578,7 +578,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                 {
                     continue;
                 }
-                if ((destinationContainerTags[index].Type != 3840) && (destinationContainerTags[index].Type != 7936))
+                if ((destinationContainerTags[index].Type != PropertyType.OID) && (destinationContainerTags[index].Type != PropertyType.MVOID))
                 {
                     result[index].ObjectResult = ObjectResult.E_FAILED;
                     continue;
@@ -666,7 +666,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
         {
             // Only one tag type is accepted once flag bits are removed. Other types are rejected
             // before any query runs.
-            if (PropertyTag.TypeRemoveFlags(userPropertyTag.Tag.Type) != 258)
+            if (PropertyTag.TypeRemoveFlags(userPropertyTag.Tag.Type) != PropertyType.Binary)
             {
                 throw new ArgumentException("userPropertyTag");
             }

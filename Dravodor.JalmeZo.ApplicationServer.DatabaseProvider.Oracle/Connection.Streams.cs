@@ -10,6 +10,7 @@ using DS = Dravodor.JalmeZo.DataServices;
 using OID = Dravodor.JalmeZo.ApplicationServer.Converters.OID;
 using PropertyTag = Dravodor.JalmeZo.ApplicationServer.Converters.PropertyTag;
 using StreamCopy = Dravodor.JalmeZo.ApplicationServer.Converters.StreamCopy;
+using PropertyType = Dravodor.JalmeZo.ApplicationServer.Converters.PropertyType;
 using Dravodor.JalmeZo.ApplicationServer.ObjectDataManagment;
 
 namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
@@ -70,21 +71,21 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
       // object's id.
       int[] _OIDIDs = GetOIDIDs(new DS.OID[] { userPropertyTag.UserOID, objectOID });
 
-      using (OracleCommand _OracleDeveloperCommand = _DatabaseConnection.CreateCommand())
+      using (OracleCommand _OracleCommand = _DatabaseConnection.CreateCommand())
       {
-        _OracleDeveloperCommand.CommandText = "BEGIN :Cursor := JalmeZo.UpdateObjectPropertyBLOB(:OID, :TagID, :UserOIDID, :CreatePropertyIfNotExist); END;";
+        _OracleCommand.CommandText = "BEGIN :Cursor := JalmeZo.UpdateObjectPropertyBLOB(:OID, :TagID, :UserOIDID, :CreatePropertyIfNotExist); END;";
 
         // ODP.NET binds parameters by position unless BindByName is set, so the order of these Add
         // calls must match the placeholder order in the PL/SQL text.
-        _OracleDeveloperCommand.Parameters.Add(":Cursor", OracleDbType.RefCursor, ParameterDirection.Output);
-        _OracleDeveloperCommand.Parameters.Add(":OIDID", OracleDbType.Char, _OIDIDs[1], ParameterDirection.Input);
-        _OracleDeveloperCommand.Parameters.Add(":TagID", OracleDbType.Int32, PropertyTag.ToInt32(userPropertyTag.Tag), ParameterDirection.Input);
-        _OracleDeveloperCommand.Parameters.Add(":UserOIDID", OracleDbType.Int32, _OIDIDs[0], ParameterDirection.Input);
-        _OracleDeveloperCommand.Parameters.Add(":CreatePropertyIfNotExist", OracleDbType.Int32, createPropertyIfNotSet ? 1 : 0, ParameterDirection.Input);
+        _OracleCommand.Parameters.Add(":Cursor", OracleDbType.RefCursor, ParameterDirection.Output);
+        _OracleCommand.Parameters.Add(":OIDID", OracleDbType.Char, _OIDIDs[1], ParameterDirection.Input);
+        _OracleCommand.Parameters.Add(":TagID", OracleDbType.Int32, PropertyTag.ToInt32(userPropertyTag.Tag), ParameterDirection.Input);
+        _OracleCommand.Parameters.Add(":UserOIDID", OracleDbType.Int32, _OIDIDs[0], ParameterDirection.Input);
+        _OracleCommand.Parameters.Add(":CreatePropertyIfNotExist", OracleDbType.Int32, createPropertyIfNotSet ? 1 : 0, ParameterDirection.Input);
 
-        PrepareCommand(_OracleDeveloperCommand);
+        PrepareCommand(_OracleCommand);
 
-        using (OracleDataReader _OracleDataReader = _OracleDeveloperCommand.ExecuteReader())
+        using (OracleDataReader _OracleDataReader = _OracleCommand.ExecuteReader())
         {
           // No row back means the property cannot be given a BLOB for this object.
           if (!_OracleDataReader.Read())
@@ -139,28 +140,28 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
     {
       // The command is not disposed here because StreamEnumerable takes it over and runs it when
       // enumerated.
-      OracleCommand _OracleDeveloperCommand = _DatabaseConnection.CreateCommand();
+      OracleCommand _OracleCommand = _DatabaseConnection.CreateCommand();
 
-      _OracleDeveloperCommand.CommandText = "BEGIN :Cursor := JalmeZo.UpdateObjectPropertiesBLOB(:OIDs, :TagID, :UserOIDID, :CreatePropertyIfNotExist); END;";
+      _OracleCommand.CommandText = "BEGIN :Cursor := JalmeZo.UpdateObjectPropertiesBLOB(:OIDs, :TagID, :UserOIDID, :CreatePropertyIfNotExist); END;";
 
-      _OracleDeveloperCommand.Parameters.Add(":Cursor", OracleDbType.RefCursor, ParameterDirection.Output);
+      _OracleCommand.Parameters.Add(":Cursor", OracleDbType.RefCursor, ParameterDirection.Output);
 
       var _objectOIDsArray = OID.ToCharArrays(objectOIDs);
 
-      var _tagIDParameter = _OracleDeveloperCommand.Parameters.Add(":OIDs", OracleDbType.Char, _objectOIDsArray, ParameterDirection.Input);
+      var _oidsParameter = _OracleCommand.Parameters.Add(":OIDs", OracleDbType.Char, _objectOIDsArray, ParameterDirection.Input);
 
       // Passing the ids as an associative array lets one call cover every object, and Size must
       // equal the element count.
-      _tagIDParameter.CollectionType = OracleCollectionType.PLSQLAssociativeArray;
-      _tagIDParameter.Size = _objectOIDsArray.Length;
+      _oidsParameter.CollectionType = OracleCollectionType.PLSQLAssociativeArray;
+      _oidsParameter.Size = _objectOIDsArray.Length;
 
-      _OracleDeveloperCommand.Parameters.Add(":TagID", OracleDbType.Int32, PropertyTag.ToInt32(userPropertyTag.Tag), ParameterDirection.Input);
-      _OracleDeveloperCommand.Parameters.Add(":UserOIDID", OracleDbType.Int32, GetOIDIDs(new DS.OID[] { userPropertyTag.UserOID })[0], ParameterDirection.Input);
-      _OracleDeveloperCommand.Parameters.Add(":CreatePropertyIfNotExist", OracleDbType.Int32, createPropertyIfNotSet ? 1 : 0, ParameterDirection.Input);
+      _OracleCommand.Parameters.Add(":TagID", OracleDbType.Int32, PropertyTag.ToInt32(userPropertyTag.Tag), ParameterDirection.Input);
+      _OracleCommand.Parameters.Add(":UserOIDID", OracleDbType.Int32, GetOIDIDs(new DS.OID[] { userPropertyTag.UserOID })[0], ParameterDirection.Input);
+      _OracleCommand.Parameters.Add(":CreatePropertyIfNotExist", OracleDbType.Int32, createPropertyIfNotSet ? 1 : 0, ParameterDirection.Input);
 
-      PrepareCommand(_OracleDeveloperCommand);
+      PrepareCommand(_OracleCommand);
 
-      return new StreamEnumerable(_OracleDeveloperCommand);
+      return new StreamEnumerable(_OracleCommand);
     }
 
     public IEnumerable<Stream> UpdateBinaryStreams(DS.OID[] objectOIDs,
@@ -183,7 +184,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             // instead of the in-memory one.
             if (
               (_results[index] != null) &&
-              (_results[index][0].PropertyTag.Type == /*PT_ERROR*/10) &&
+              (_results[index][0].PropertyTag.Type == PropertyType.Error) &&
               (_results[index][0].Value.GetlErr() == -2147220731))
             {
               _OIDsToFurtherProcessing.Add(objectOIDs[index]);
@@ -199,7 +200,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                   (_results[index][0].PropertyTag.Type == userPropertyTag.Tag.Type)) ?
                   new MemoryStream(_results[index][0].Value.GetbinVal()) : null);
               }
-              catch (ArgumentException x)
+              catch (ArgumentException)
               {
                 throw new ArgumentException(Resource.NotSupportDoubleInObjectOIDs);
               }
@@ -218,7 +219,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
               {
                 _streams.Add(_OIDsToFurtherProcessing[index], _streamsFound.Current);
               }
-              catch (ArgumentException args)
+              catch (ArgumentException)
               {
                 throw new ArgumentException(Resource.NotSupportDoubleInObjectOIDs);
               }
@@ -227,7 +228,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
 
           // The OID list and the map are passed together so each stream can be paired with its
           // requested object.
-          return new StreamEnumerable2(objectOIDs, _streams);
+          return new StreamOnObjectEnumerable(objectOIDs, _streams);
         default:
           break;
       }

@@ -245,7 +245,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             // _ExecuteCommand receives it by ref, so the instance disposed in finally is whichever
             // one is current at the end.
             OracleCommand cmd_add = _DatabaseConnection.CreateCommand();
-            try //try finally with cmd_add.Дispose()
+            try //try finally with cmd_add.Dispose()
             {
                 // Numbers the :VALUEn Blob parameters across the whole call. It is never reset,
                 // including after a chunk has been sent, so parameter names stay unique within any

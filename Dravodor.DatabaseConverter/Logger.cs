@@ -27,8 +27,8 @@ namespace Dravodor.DatabaseConverter
 
         public void Log(string msg)
         {
-            string pfxm = string.Format("[{0:yyyy.MM.dd HH.mm.ss}] ", DateTime.Now);
-            _Log.WriteLine(pfxm + msg);
+            string prefix = string.Format("[{0:yyyy.MM.dd HH.mm.ss}] ", DateTime.Now);
+            _Log.WriteLine(prefix + msg);
         }
 
         /// <summary>

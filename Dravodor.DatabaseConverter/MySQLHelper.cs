@@ -23,10 +23,10 @@ namespace Dravodor.DatabaseConverter
             bool modifyString = false;
             //Embedded mode
             object val;
-            bool emb;
+            bool embedded;
             // Embedded is removed only when its value parses as a boolean; any other value stays
             // in the string.
-            if (csb.TryGetValue(EMBEDDED_MODE, out val) && bool.TryParse((string)val, out emb)) {
+            if (csb.TryGetValue(EMBEDDED_MODE, out val) && bool.TryParse((string)val, out embedded)) {
                 csb.Remove(EMBEDDED_MODE);
                 modifyString = true;
             }

@@ -188,9 +188,9 @@ namespace Dravodor.DatabaseConverter {
         /// <summary>
         ///   Ищет локализованную строку, похожую на Database creation.
         /// </summary>
-        internal static string DatabaseСreationText {
+        internal static string DatabaseCreationText {
             get {
-                return ResourceManager.GetString("DatabaseСreationText", resourceCulture);
+                return ResourceManager.GetString("DatabaseCreationText", resourceCulture);
             }
         }
         

@@ -29,7 +29,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             OID[] objectOIDs
            , TPropertyTag[] containerTags
            , bool collectParent
-           , bool inculdeTags
+           , bool includeTags
         )
         {
 
@@ -47,7 +47,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                     Dravodor.JalmeZo.ApplicationServer.Converters.OID.EqualityComparer.Instance
             );
 
-            using (IDataReader data = this._PrepareReaderForCollectObjects(objectIds, containerTags, collectParent, inculdeTags))
+            using (IDataReader data = this._PrepareReaderForCollectObjects(objectIds, containerTags, collectParent, includeTags))
             {
                 while (data.Read())
                 {
@@ -98,7 +98,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             OID[] objectOIDs
             , TPropertyTag[] containerTags
             , bool collectParent
-            , bool inculdeTags)
+            , bool includeTags)
         {
             // Splits the input into batches of at most _GetOIDIDsBulkSize. For example, 2500 OIDs
             // with a bulk size of 1000 give batches of 1000, 1000 and 500. The buffer is
@@ -120,7 +120,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                 }
                 Array.Copy(objectOIDs, i, tempOIDs, 0, objectsLeft);
                 foreach (KeyValuePair<OID, Dictionary<TPropertyTag, List<OID>>> _pair
-                    in _DoInternalCollectObjects(tempOIDs, containerTags, collectParent, inculdeTags))
+                    in _DoInternalCollectObjects(tempOIDs, containerTags, collectParent, includeTags))
                 {
                     // Results of a later batch replace those of an earlier batch for the same key.
                     // A key repeats only if the same OID appears in two batches.
@@ -135,7 +135,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                 OID[] objectOIDs
                 , TPropertyTag[] containerTags
                 , bool collectParent
-                , bool inculdeTags)
+                , bool includeTags)
         {
             int[] objectIds = GetOIDIDs(objectOIDs);
 
@@ -152,7 +152,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                     Dravodor.JalmeZo.ApplicationServer.Converters.OID.EqualityComparer.Instance
             );
 
-            using (IDataReader data = this._PrepareReaderForCollectObjects(objectIds, containerTags, collectParent, inculdeTags))
+            using (IDataReader data = this._PrepareReaderForCollectObjects(objectIds, containerTags, collectParent, includeTags))
             {
                 while (data.Read())
                 {
@@ -193,19 +193,19 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             (
                 OID[] objectOIDs,
                 TPropertyTag[] containerPropertyTags,
-                bool inculdeTags
+                bool includeTags
             )
         {
-            return _InternalCollectObjectSet(objectOIDs, containerPropertyTags, true, inculdeTags);
+            return _InternalCollectObjectSet(objectOIDs, containerPropertyTags, true, includeTags);
         }
 
         public Dictionary<OID, Dictionary<TPropertyTag, List<OID>>> GetParentObjects(
             OID[] objectOIDs,
             TPropertyTag[] containerPropertyTags,
-            bool inculdeTags
+            bool includeTags
         )
         {
-            return _InternalCollectObjects(objectOIDs, containerPropertyTags, true, inculdeTags);
+            return _InternalCollectObjects(objectOIDs, containerPropertyTags, true, includeTags);
         }
 
 
@@ -213,10 +213,10 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             (
                 OID[] parentObjectOIDs,
                 TPropertyTag[] containerPropertyTags,
-                bool inculdeTags
+                bool includeTags
             )
         {
-            return _InternalCollectObjects(parentObjectOIDs, containerPropertyTags, false, inculdeTags);
+            return _InternalCollectObjects(parentObjectOIDs, containerPropertyTags, false, includeTags);
         }
 
 
@@ -224,10 +224,10 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             (
                OID[] objectOIDs,
                TPropertyTag[] containerPropertyTags,
-               bool inculdeTags
+               bool includeTags
             )
         {
-            return _InternalCollectObjectSet(objectOIDs, containerPropertyTags, false, inculdeTags);
+            return _InternalCollectObjectSet(objectOIDs, containerPropertyTags, false, includeTags);
         }
 
 
@@ -235,12 +235,12 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             (
                OID[] objectOIDs,
                TPropertyTag[] containerPropertyTags,
-               bool inculdeTags
+               bool includeTags
             )
         {
             // false selects the child direction and true selects the parent direction, as in the
             // sibling methods.
-            return _InternalCollectObjectsCount(objectOIDs, containerPropertyTags, false, inculdeTags);
+            return _InternalCollectObjectsCount(objectOIDs, containerPropertyTags, false, includeTags);
         }
 
 
@@ -248,10 +248,10 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             (
                OID[] objectOIDs,
                TPropertyTag[] containerPropertyTags,
-               bool inculdeTags
+               bool includeTags
             )
         {
-            return _InternalCollectObjectsCount(objectOIDs, containerPropertyTags, true, inculdeTags);
+            return _InternalCollectObjectsCount(objectOIDs, containerPropertyTags, true, includeTags);
         }
 
         public TPropertyTag[][] GetObjectContainers(OID[] objectOIDs, TPropertyTag[] containerTags)
@@ -730,25 +730,25 @@ AND
                     (
                         {0}
                     ) TWRAPPED", queryTmpl);
-            int objectsTreshold = Math.Min(objectOIDs.Length, _GetOIDIDsBulkSize);
-            if (objectOIDs.Length < objectsTreshold)
+            int objectsThreshold = Math.Min(objectOIDs.Length, _GetOIDIDsBulkSize);
+            if (objectOIDs.Length < objectsThreshold)
             {
                 this._FillObjects(objectOIDs, containerTags, processedObjects, result, childrenObjects, queryTmpl);
             }
             else
             {
-                OID[] bulkOIDs = new OID[objectsTreshold];
+                OID[] bulkOIDs = new OID[objectsThreshold];
                 int i = 0;
                 while (i < objectOIDs.Length)
                 {
-                    objectsTreshold = Math.Min(objectOIDs.Length - i, objectsTreshold);
-                    if (bulkOIDs.Length != objectsTreshold)
+                    objectsThreshold = Math.Min(objectOIDs.Length - i, objectsThreshold);
+                    if (bulkOIDs.Length != objectsThreshold)
                     {
-                        bulkOIDs = new OID[objectsTreshold];
+                        bulkOIDs = new OID[objectsThreshold];
                     }
-                    Array.Copy(objectOIDs, i, bulkOIDs, 0, objectsTreshold);
+                    Array.Copy(objectOIDs, i, bulkOIDs, 0, objectsThreshold);
                     this._FillObjects(bulkOIDs, containerTags, processedObjects, result, childrenObjects, queryTmpl);
-                    i += objectsTreshold;
+                    i += objectsThreshold;
                 }
             }
 

@@ -434,7 +434,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle {
 
 			Dictionary<DS.OID, int> resolvedOIDs = ResolveOIDs(allOids);
 
-			string exclideTags = this._TagsToString(propertyTagsToExclude);
+			string excludeTags = this._TagsToString(propertyTagsToExclude);
 
 			bool[] result = new bool[sourceObjectsOIDs.Length];
 
@@ -452,7 +452,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle {
 
 				// An empty exclusion string would produce NOT IN (), so the unfiltered form is
 				// used instead.
-				if(string.IsNullOrEmpty(exclideTags)) {
+				if(string.IsNullOrEmpty(excludeTags)) {
 					script.AppendFormat(
 						@"
 INSERT INTO BOOL_DATA(OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE, ID) (SELECT {0}, TAGID, OBJECTS_USER_ID, VALUE, SQ_BOOL_DATA.NEXTVAL FROM BOOL_DATA WHERE OBJECTS_ID = {1});
@@ -483,7 +483,7 @@ INSERT INTO DOUBLE_DATA(OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE, ID) (SELECT {
 INSERT INTO BLOB_DATA(OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE, ID) (SELECT {0}, TAGID, OBJECTS_USER_ID, VALUE, SQ_BLOB_DATA.NEXTVAL FROM BLOB_DATA WHERE OBJECTS_ID = {1} AND TAGID NOT IN ({2}));",
 						destinationObjectID,
 						sourceObjectID,
-						exclideTags
+						excludeTags
 					);
 				}
 				script.AppendLine();
@@ -537,7 +537,7 @@ INSERT INTO BLOB_DATA(OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE, ID) (SELECT {0}
 		/// The returned reader comes from a command disposed by the using block; the command is
 		/// also prepared twice, once before and once after its text is set.
 		/// </summary>
-		private IDataReader _PrepareReaderForCollectObjects(int[] objectOIDIDs, DS.TPropertyTag[] containerTags, bool collectParent, bool inculdeTags) {
+		private IDataReader _PrepareReaderForCollectObjects(int[] objectOIDIDs, DS.TPropertyTag[] containerTags, bool collectParent, bool includeTags) {
 			using(OracleCommand command = this._DatabaseConnection.CreateCommand()) {
 				this.PrepareCommand(command);
 
@@ -546,7 +546,7 @@ INSERT INTO BLOB_DATA(OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE, ID) (SELECT {0}
 						string.Format(GetParentObjectsQueryTemplate, GetParentObjectsHeader) :
 						string.Format(GetChildObjectsQueryTemplate, GetChildObjectsHeader);
 				} else {
-					if(inculdeTags) {
+					if(includeTags) {
 						command.CommandText = collectParent ?
 							string.Format(GetParentObjectsByIncludeTagsQueryTemplate, GetParentObjectsHeader) :
 							string.Format(GetChildObjectsByIncludeTagsQueryTemplate, GetChildObjectsHeader);
@@ -571,13 +571,13 @@ INSERT INTO BLOB_DATA(OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE, ID) (SELECT {0}
 		/// Builds one count cursor per resolved object and sends them in batches of at most
 		/// MaxCursorsCount; unresolved objects keep a count of 0.
 		/// </summary>
-		private int[] _InternalCollectObjectsCount(DS.OID[] objectOIDs, DS.TPropertyTag[] containerTags, bool collectParent, bool inculdeTags) {
+		private int[] _InternalCollectObjectsCount(DS.OID[] objectOIDs, DS.TPropertyTag[] containerTags, bool collectParent, bool includeTags) {
 			string query = string.Empty;
 			if(containerTags == null) {
 				query = collectParent ?
 					string.Format(GetParentObjectsQueryTemplate, GetParentObjectsCountHeader) :
 					string.Format(GetChildObjectsQueryTemplate, GetChildObjectsCountHeader);
-			} else if(inculdeTags) {
+			} else if(includeTags) {
 				query = collectParent ?
 					string.Format(GetParentObjectsByIncludeTagsQueryTemplate, GetParentObjectsCountHeader) :
 					string.Format(GetChildObjectsByIncludeTagsQueryTemplate, GetChildObjectsCountHeader);

@@ -231,13 +231,13 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
         /// PropertyResultsArray to the shape of referenceOIDs, so later code can index it without
         /// checks.
         /// </summary>
-        private Dictionary<DS.OID, int> ResolveReferenceOIDs(DS.OID[] parentOIDs, DS.OID[][][] referenceOIDs, ObjectModificationResult2[] resultToAllcoate)
+        private Dictionary<DS.OID, int> ResolveReferenceOIDs(DS.OID[] parentOIDs, DS.OID[][][] referenceOIDs, ObjectModificationResult2[] resultToAllocate)
         {
             Dictionary<DS.OID, int> oidsDictionary = new Dictionary<DS.OID, int>(OID.EqualityComparer.Instance);
             for (int indexOID = 0; indexOID < parentOIDs.Length; indexOID++)
             {
                 oidsDictionary[parentOIDs[indexOID]] = 0;
-                resultToAllcoate[indexOID].PropertyResultsArray = new PropertyResult[referenceOIDs[indexOID].Length][];
+                resultToAllocate[indexOID].PropertyResultsArray = new PropertyResult[referenceOIDs[indexOID].Length][];
                 for (int index = 0; index < referenceOIDs[indexOID].Length; index++)
                 {
                     for (int index1 = 0; index1 < referenceOIDs[indexOID][index].Length; index1++)
@@ -245,7 +245,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                         // The same reference OID listed several times is resolved once.
                         oidsDictionary[referenceOIDs[indexOID][index][index1]] = -2;
                     }
-                    resultToAllcoate[indexOID].PropertyResultsArray[index] = new PropertyResult[referenceOIDs[indexOID][index].Length];
+                    resultToAllocate[indexOID].PropertyResultsArray[index] = new PropertyResult[referenceOIDs[indexOID][index].Length];
                 }
             }
             _ResolveOIDIDs(oidsDictionary);
@@ -397,10 +397,10 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                     continue;
                 }
                 DS.OID[][] objectReferencesArray = objectOIDsToAdd[index];
-                DS.TPropertyTag[] contiainerTags = containerPropertyTags[index];
+                DS.TPropertyTag[] containerTags = containerPropertyTags[index];
                 for (int index1 = 0; index1 < objectReferencesArray.Length; index1++)
                 {
-                    int containerTagID = PropertyTag.ToInt32(contiainerTags[index1]);
+                    int containerTagID = PropertyTag.ToInt32(containerTags[index1]);
 
                     Dictionary<int, ReferenceInfo> references;
                     if (!referencesByTags.TryGetValue(containerTagID, out references))

@@ -59,7 +59,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
       // DirectPreFetch is rejected before any database work is done.
       if (fetchKind == StreamFetchKind.DirectPreFetch)
       {
-        throw new NotSupportedException(Resource.DisconnectedSeleectionNotSupported);
+        throw new NotSupportedException(Resource.DisconnectedSelectionNotSupported);
       }
 
       if (UserPropertyTag.IsMultivalue(userPropertyTag))

@@ -88,7 +88,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             // positive id is inserted in one anonymous PL/SQL block and then resolved again.
             if (createObjectIfNotExist)
             {
-                Dictionary<OID, int> objIdsForNotExistentObjetsDictionary = new Dictionary<OID, int>(Converters.OID.EqualityComparer.Instance);
+                Dictionary<OID, int> objIdsForNotExistentObjectsDictionary = new Dictionary<OID, int>(Converters.OID.EqualityComparer.Instance);
                 StringBuilder sb = new StringBuilder();
                 foreach (KeyValuePair<OID, int> pair in objIdsDictionary)
                 {
@@ -98,7 +98,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                     {
                         // These entries are re-seeded with -2 so that the second resolution can
                         // tell a new id apart from the earlier failed lookup.
-                        objIdsForNotExistentObjetsDictionary[pair.Key] = -2;
+                        objIdsForNotExistentObjectsDictionary[pair.Key] = -2;
                         sb.AppendFormat(@"INSERT INTO OBJECTS (OID, ID) VALUES ('{0}', SQ_OBJECTS.NEXTVAL); ", pair.Key.ToStringRepresentation());
                     }
                 }
@@ -120,9 +120,9 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
 
                     // Only the newly inserted OIDs are looked up again. The ids of objects that
                     // already existed stay as they were resolved the first time.
-                    _ResolveOIDIDs(objIdsForNotExistentObjetsDictionary);
+                    _ResolveOIDIDs(objIdsForNotExistentObjectsDictionary);
 
-                    foreach (KeyValuePair<OID, int> pair in objIdsForNotExistentObjetsDictionary)
+                    foreach (KeyValuePair<OID, int> pair in objIdsForNotExistentObjectsDictionary)
                     {
                         // The new id, or a non-positive value if the insert did not produce a row,
                         // is copied back so that later steps use the same id map. Only a positive
@@ -166,7 +166,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             // Existing row ids, nested as object id -> tag id -> user id -> list of row ids. The
             // order of each list matters: the second pass pairs the list entries with incoming
             // values by position.
-            Dictionary<int, Dictionary<int, Dictionary<int, List<int>>>> existentObjectArtributes = new Dictionary<int, Dictionary<int, Dictionary<int, List<int>>>>();
+            Dictionary<int, Dictionary<int, Dictionary<int, List<int>>>> existentObjectAttributes = new Dictionary<int, Dictionary<int, Dictionary<int, List<int>>>>();
             for (int propertyIndex = 0; propertyIndex < objectOIDs.Length; propertyIndex++)
             {
                 int objId = objIdsDictionary[objectOIDs[propertyIndex]];
@@ -224,11 +224,11 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                     currentSelectCommandStringBuilder.AppendLine();
 
                     // Once MaxCursorsCount cursors are pending, the batch is executed and merged
-                    // into existentObjectArtributes, and a fresh batch starts with cursor
+                    // into existentObjectAttributes, and a fresh batch starts with cursor
                     // numbering back at 0.
                     if (cursorIndex >= MaxCursorsCount)
                     {
-                        _FillExistentObjectProperties(currentSelectCommandStringBuilder, cursorIndex, existentObjectArtributes);
+                        _FillExistentObjectProperties(currentSelectCommandStringBuilder, cursorIndex, existentObjectAttributes);
 
                         cursorIndex = 0;
                         currentSelectCommandStringBuilder = new StringBuilder();
@@ -238,7 +238,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
 
             // Runs the last partial batch. This call happens even when cursorIndex is 0 and the
             // builder is empty.
-            _FillExistentObjectProperties(currentSelectCommandStringBuilder, cursorIndex, existentObjectArtributes);
+            _FillExistentObjectProperties(currentSelectCommandStringBuilder, cursorIndex, existentObjectAttributes);
 
             StringBuilder commandBuilder = new StringBuilder();
             // One command collects both the statement text and the Blob parameters.
@@ -289,7 +289,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                         // case is handled exactly like an empty list: everything is inserted.
                         List<int> attrIds = null;
                         Dictionary<int, Dictionary<int, List<int>>> tagIdObjIdAttrIdsDictionary;
-                        if (existentObjectArtributes.TryGetValue(objId, out tagIdObjIdAttrIdsDictionary))
+                        if (existentObjectAttributes.TryGetValue(objId, out tagIdObjIdAttrIdsDictionary))
                         {
                             Dictionary<int, List<int>> objIdAttrsIdsDictionary;
                             if (tagIdObjIdAttrIdsDictionary.TryGetValue(propTagId, out objIdAttrsIdsDictionary))

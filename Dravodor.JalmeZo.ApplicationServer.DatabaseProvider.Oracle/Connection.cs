@@ -217,8 +217,8 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             for (int index = 0; index < objectOIDs.Length; index++)
             {
                 string oidAsString = Converters.OID.ToString(objectOIDs[index]);
-                List<int> targetIndexses;
-                if (!OIDsMap.TryGetValue(oidAsString, out targetIndexses))
+                List<int> targetIndexes;
+                if (!OIDsMap.TryGetValue(oidAsString, out targetIndexes))
                 {
                     if (oidsString.Length != 0)
                     {
@@ -229,10 +229,10 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                     oidsString.Append("'");
                     oidsString.Append(oidAsString);
                     oidsString.Append("'");
-                    targetIndexses = new List<int>();
-                    OIDsMap.Add(oidAsString, targetIndexses);
+                    targetIndexes = new List<int>();
+                    OIDsMap.Add(oidAsString, targetIndexes);
                 }
-                targetIndexses.Add(index);
+                targetIndexes.Add(index);
             }
             var cmdText = string.Format
                 (

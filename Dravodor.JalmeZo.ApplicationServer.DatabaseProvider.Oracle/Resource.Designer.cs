@@ -98,9 +98,9 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle {
         /// <summary>
         ///   Looks up a localized string similar to Disconnected selection is not supported.
         /// </summary>
-        internal static string DisconnectedSeleectionNotSupported {
+        internal static string DisconnectedSelectionNotSupported {
             get {
-                return ResourceManager.GetString("DisconnectedSeleectionNotSupported", resourceCulture);
+                return ResourceManager.GetString("DisconnectedSelectionNotSupported", resourceCulture);
             }
         }
         

@@ -23,8 +23,8 @@ namespace Dravodor.DatabaseConverter.Pages
             this._DestinationLabel = new System.Windows.Forms.Label();
             this._DestinationTextBox = new System.Windows.Forms.TextBox();
             this._AttentionLabel = new System.Windows.Forms.Label();
-            this.pictureBox1 = new System.Windows.Forms.PictureBox();
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).BeginInit();
+            this._AttentionPictureBox = new System.Windows.Forms.PictureBox();
+            ((System.ComponentModel.ISupportInitialize)(this._AttentionPictureBox)).BeginInit();
             this.SuspendLayout();
             // 
             // _SourceLabel
@@ -52,17 +52,17 @@ namespace Dravodor.DatabaseConverter.Pages
             resources.ApplyResources(this._AttentionLabel, "_AttentionLabel");
             this._AttentionLabel.Name = "_AttentionLabel";
             // 
-            // pictureBox1
+            // _AttentionPictureBox
             // 
-            resources.ApplyResources(this.pictureBox1, "pictureBox1");
-            this.pictureBox1.Name = "pictureBox1";
-            this.pictureBox1.TabStop = false;
+            resources.ApplyResources(this._AttentionPictureBox, "_AttentionPictureBox");
+            this._AttentionPictureBox.Name = "_AttentionPictureBox";
+            this._AttentionPictureBox.TabStop = false;
             // 
             // ChooseSourceAndDestinationDBPage
             // 
             resources.ApplyResources(this, "$this");
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.Controls.Add(this.pictureBox1);
+            this.Controls.Add(this._AttentionPictureBox);
             this.Controls.Add(this._AttentionLabel);
             this.Controls.Add(this._DestinationTextBox);
             this.Controls.Add(this._DestinationLabel);
@@ -74,8 +74,8 @@ namespace Dravodor.DatabaseConverter.Pages
             this.Controls.SetChildIndex(this._DestinationLabel, 0);
             this.Controls.SetChildIndex(this._DestinationTextBox, 0);
             this.Controls.SetChildIndex(this._AttentionLabel, 0);
-            this.Controls.SetChildIndex(this.pictureBox1, 0);
-            ((System.ComponentModel.ISupportInitialize)(this.pictureBox1)).EndInit();
+            this.Controls.SetChildIndex(this._AttentionPictureBox, 0);
+            ((System.ComponentModel.ISupportInitialize)(this._AttentionPictureBox)).EndInit();
             this.ResumeLayout(false);
             this.PerformLayout();
         }
@@ -87,6 +87,6 @@ namespace Dravodor.DatabaseConverter.Pages
         private System.Windows.Forms.Label _DestinationLabel;
         private System.Windows.Forms.TextBox _DestinationTextBox;
         private System.Windows.Forms.Label _AttentionLabel;
-        private System.Windows.Forms.PictureBox pictureBox1;
+        private System.Windows.Forms.PictureBox _AttentionPictureBox;
     }
 }

@@ -103,7 +103,7 @@ namespace Dravodor.DatabaseConverter.Pages
 
             Master.NextEnabled = enableNextButton;
 
-            _SetVisibleWarningImageAndLable(enableNextButton);
+            _SetVisibleWarningImageAndLabel(enableNextButton);
 
             return enableNextButton;
         }
@@ -170,7 +170,7 @@ namespace Dravodor.DatabaseConverter.Pages
         public DatabaseType DestinationType { get; private set; }
         #endregion
 
-        private void _SetVisibleWarningImageAndLable(bool enableNext)
+        private void _SetVisibleWarningImageAndLabel(bool enableNext)
         {
             _WarningPictureBox.Visible = _WarningLabel.Visible = false;
 

@@ -60,12 +60,12 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider
         void ClearStorage();
 
         DS.TPropertyTag[][] GetObjectContainers(DS.OID[] objectOIDs, DS.TPropertyTag[] containerTags);
-        Dictionary<DS.OID, Dictionary<DS.TPropertyTag, List<DS.OID>>> GetParentObjects(DS.OID[] objectOIDs, DS.TPropertyTag[] containerPropertyTags, bool inculdeTags);
-        Dictionary<DS.OID, Dictionary<DS.TPropertyTag, List<DS.OID>>> GetChildObjects(DS.OID[] parentObjectOIDs, DS.TPropertyTag[] containerPropertyTags, bool inculdeTags);
-        Dictionary<DS.OID, Dictionary<DS.TPropertyTag, Dictionary<DS.OID, object>>> GetParentObjectsSet(DS.OID[] objectOIDs, DS.TPropertyTag[] containerPropertyTags, bool inculdeTags);
-        Dictionary<DS.OID, Dictionary<DS.TPropertyTag, Dictionary<DS.OID, object>>> GetChildObjectsSet(DS.OID[] objectOIDs, DS.TPropertyTag[] containerPropertyTags, bool inculdeTags);
-        int[] GetChildObjectsCount(DS.OID[] objectOIDs, DS.TPropertyTag[] containerPropertyTags, bool inculdeTags);
-        int[] GetParentObjectsCount(DS.OID[] objectOIDs, DS.TPropertyTag[] containerPropertyTags, bool inculdeTags);
+        Dictionary<DS.OID, Dictionary<DS.TPropertyTag, List<DS.OID>>> GetParentObjects(DS.OID[] objectOIDs, DS.TPropertyTag[] containerPropertyTags, bool includeTags);
+        Dictionary<DS.OID, Dictionary<DS.TPropertyTag, List<DS.OID>>> GetChildObjects(DS.OID[] parentObjectOIDs, DS.TPropertyTag[] containerPropertyTags, bool includeTags);
+        Dictionary<DS.OID, Dictionary<DS.TPropertyTag, Dictionary<DS.OID, object>>> GetParentObjectsSet(DS.OID[] objectOIDs, DS.TPropertyTag[] containerPropertyTags, bool includeTags);
+        Dictionary<DS.OID, Dictionary<DS.TPropertyTag, Dictionary<DS.OID, object>>> GetChildObjectsSet(DS.OID[] objectOIDs, DS.TPropertyTag[] containerPropertyTags, bool includeTags);
+        int[] GetChildObjectsCount(DS.OID[] objectOIDs, DS.TPropertyTag[] containerPropertyTags, bool includeTags);
+        int[] GetParentObjectsCount(DS.OID[] objectOIDs, DS.TPropertyTag[] containerPropertyTags, bool includeTags);
         int[] GetChildObjectsCount(DS.OID[][] parentObjectOIDs, DS.TPropertyTag[] containerTags, DS.TableRestriction searchRestriction);
         int[] GetChildObjectsCount(DS.OID[][] parentObjectOIDs, DS.TPropertyTag[][] containerTags, DS.TableRestriction searchRestriction);
         DS.OID[] GetObjectsInContainers(DS.TPropertyTag[] containerPropertyTags, DS.TableRestriction searchRestriction, DS.SortOrderSet sort);

@@ -6,7 +6,7 @@ namespace Dravodor.DatabaseConverter.Pages.Upload
 
         private System.Windows.Forms.Label _PathLabel;
         private System.Windows.Forms.TextBox _PathTextBox;
-        private System.Windows.Forms.Button button1;
+        private System.Windows.Forms.Button _BrowseButton;
 
         protected override void Dispose(bool disposing)
         {
@@ -24,7 +24,7 @@ namespace Dravodor.DatabaseConverter.Pages.Upload
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(ChooseFolderPath));
             this._PathLabel = new System.Windows.Forms.Label();
             this._PathTextBox = new System.Windows.Forms.TextBox();
-            this.button1 = new System.Windows.Forms.Button();
+            this._BrowseButton = new System.Windows.Forms.Button();
             this.SuspendLayout();
             // 
             // _PathLabel
@@ -38,24 +38,24 @@ namespace Dravodor.DatabaseConverter.Pages.Upload
             this._PathTextBox.Name = "_PathTextBox";
             this._PathTextBox.TextChanged += new System.EventHandler(this._PathTextBox_TextChanged);
             // 
-            // button1
+            // _BrowseButton
             // 
-            resources.ApplyResources(this.button1, "button1");
-            this.button1.Name = "button1";
-            this.button1.UseVisualStyleBackColor = true;
-            this.button1.Click += new System.EventHandler(this.button1_Click);
+            resources.ApplyResources(this._BrowseButton, "_BrowseButton");
+            this._BrowseButton.Name = "_BrowseButton";
+            this._BrowseButton.UseVisualStyleBackColor = true;
+            this._BrowseButton.Click += new System.EventHandler(this._BrowseButton_Click);
             // 
             // ChooseFolderPath
             // 
             resources.ApplyResources(this, "$this");
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
-            this.Controls.Add(this.button1);
+            this.Controls.Add(this._BrowseButton);
             this.Controls.Add(this._PathTextBox);
             this.Controls.Add(this._PathLabel);
             this.Name = "ChooseFolderPath";
             this.Controls.SetChildIndex(this._PathLabel, 0);
             this.Controls.SetChildIndex(this._PathTextBox, 0);
-            this.Controls.SetChildIndex(this.button1, 0);
+            this.Controls.SetChildIndex(this._BrowseButton, 0);
             this.ResumeLayout(false);
             this.PerformLayout();
         }

@@ -40,7 +40,7 @@ namespace Dravodor.DatabaseConverter.Pages.Upload
 
         #region private methods
 
-        private void button1_Click(object sender, EventArgs e)
+        private void _BrowseButton_Click(object sender, EventArgs e)
         {
             using (FolderBrowserDialog dialog = new FolderBrowserDialog())
             {

@@ -183,7 +183,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 				conn.Open();
 				using (StreamReader sr = new StreamReader(Path.Combine(_TempPath, "RELATION.txt")))
 				{
-					var fString = "INSERT INTO RELATION_DATA (ID, OBJECTS_ID, TAGID, VALUE) VALUES( {0}, {1}, {2}, {3});";
+					var formatString = "INSERT INTO RELATION_DATA (ID, OBJECTS_ID, TAGID, VALUE) VALUES( {0}, {1}, {2}, {3});";
 
 					var query = new System.Text.StringBuilder();
 					while (true)
@@ -198,7 +198,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 
 						string[] parts = line.Split(new[] { _Separator }, StringSplitOptions.None);
 
-						query.AppendFormat(fString, _Number(parts[0]), _Number(parts[1]), _Number(parts[2]), _Number(parts[3]));
+						query.AppendFormat(formatString, _Number(parts[0]), _Number(parts[1]), _Number(parts[2]), _Number(parts[3]));
 						query.AppendLine();
 
 						// Rows are grouped into one anonymous PL/SQL block and sent once the text
@@ -226,7 +226,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 				conn.Open();
 				using (StreamReader sr = new StreamReader(Path.Combine(_TempPath, "OBJECTS.txt")))
 				{
-					var fString = "INSERT INTO OBJECTS (ID, OID) VALUES({0}, '{1}');";
+					var formatString = "INSERT INTO OBJECTS (ID, OID) VALUES({0}, '{1}');";
 
 					var query = new System.Text.StringBuilder();
 
@@ -242,7 +242,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 						string[] parts = line.Split(new[] { _Separator }, StringSplitOptions.None);
 						// The OID is stored as a quoted literal, so surrounding double quotes are
 						// removed and single quotes are doubled to keep the literal intact.
-						query.AppendFormat(fString, _Number(parts[0]), parts[1].Trim('"').Replace("'", "''"));
+						query.AppendFormat(formatString, _Number(parts[0]), parts[1].Trim('"').Replace("'", "''"));
 						query.AppendLine();
 
 						if (query.Length >= _MaxQueryLength)
@@ -268,7 +268,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 				// are skipped.
 				using (var csv = new CsvReader(new StreamReader(Path.Combine(_TempPath, "STRING.txt")), false, ',', '"', '\\', '#', ValueTrimmingOptions.All))
 				{
-					string fString = "INSERT INTO STRING_DATA (ID, OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE) VALUES( {0}, {1}, {2}, {3}, '{4}' );";
+					string formatString = "INSERT INTO STRING_DATA (ID, OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE) VALUES( {0}, {1}, {2}, {3}, '{4}' );";
 
 					var query = new System.Text.StringBuilder();
 
@@ -278,7 +278,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 						if (_WizardForm != null && _WizardForm.Cancelled)
 							break;
 
-						query.AppendFormat(fString, _Number(csv[0]), _Number(csv[1]), _Number(csv[2]), _Number(csv[3]), csv[4].Trim('"').Replace("'", "''"));
+						query.AppendFormat(formatString, _Number(csv[0]), _Number(csv[1]), _Number(csv[2]), _Number(csv[3]), csv[4].Trim('"').Replace("'", "''"));
 						query.AppendLine();
 
 						if (query.Length >= _MaxQueryLength)
@@ -345,7 +345,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 					// The binary value is bound as a named BLOB parameter, not written into the
 					// text, so :p0, :p1 and so on must stay unique within one command; idx keeps
 					// growing and is never reset.
-					string fString = "INSERT INTO ACL (ID, VALUE) VALUES({0}, :p{1});";
+					string formatString = "INSERT INTO ACL (ID, VALUE) VALUES({0}, :p{1});";
 
 					var query = new System.Text.StringBuilder();
 
@@ -366,7 +366,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 								break;
 
 							string[] parts = line.Split(new[] { _Separator }, StringSplitOptions.None);
-							query.AppendFormat(fString, _Number(parts[0]), idx);
+							query.AppendFormat(formatString, _Number(parts[0]), idx);
 
 							// The export writes non-file binaries as two hex digits per byte, so
 							// "0AFF" becomes { 0x0A, 0xFF }.
@@ -410,7 +410,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 				conn.Open();
 				using (StreamReader sr = new StreamReader(Path.Combine(_TempPath, "BLOB.txt")))
 				{
-					string fString = "INSERT INTO BLOB_DATA (ID, OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE) VALUES({0}, {1}, {2}, {3}, :p{4});";
+					string formatString = "INSERT INTO BLOB_DATA (ID, OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE) VALUES({0}, {1}, {2}, {3}, :p{4});";
 
 					var query = new System.Text.StringBuilder();
 
@@ -431,7 +431,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 								break;
 
 							string[] parts = line.Split(new[] { _Separator }, StringSplitOptions.None);
-							query.AppendFormat(fString, _Number(parts[0]), _Number(parts[1]), _Number(parts[2]), _Number(parts[3]), idx);
+							query.AppendFormat(formatString, _Number(parts[0]), _Number(parts[1]), _Number(parts[2]), _Number(parts[3]), idx);
 							// The export doubles the backslashes in the stored relative path, so
 							// they are reduced back to single ones before the file is opened under
 							// _TempPath.
@@ -506,7 +506,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 			try
 			{
 				// Определяем новое значение для последовательности и создаем ее
-				string fString = @"
+				string formatString = @"
 									declare
 										l_new_seq INTEGER;
 									begin
@@ -519,7 +519,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 									end;";
 
 				var script = new StringBuilder();
-				script.AppendFormat(fString, tableName);
+				script.AppendFormat(formatString, tableName);
 
 				using (OracleCommand cmd = conn.CreateCommand())
 					_ExecuteQuery(cmd, ref script);
@@ -543,14 +543,14 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 			catch { }
 
 			// Определяем новое значение для последовательности и создаем ее
-			string fString = @"
+			string formatString = @"
 									begin
 									   execute immediate 'create sequence SQ_{0}
 													  start with 1 increment by 1 NOMAXVALUE NOCYCLE ORDER';
 									end;";
 
 			var script = new StringBuilder();
-			script.AppendFormat(fString, tableName);
+			script.AppendFormat(formatString, tableName);
 
 			using (OracleCommand cmd = conn.CreateCommand())
 				_ExecuteQuery(cmd, ref script);
@@ -581,7 +581,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 				{
 					// The table name is formatted in first, so the escaped {{n}} become the {n}
 					// slots that are filled for each row.
-					string fString = string.Format("INSERT INTO {0}_DATA (ID, OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE) VALUES( {{0}}, {{1}}, {{2}}, {{3}}, {{4}} );", tableName);
+					string formatString = string.Format("INSERT INTO {0}_DATA (ID, OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE) VALUES( {{0}}, {{1}}, {{2}}, {{3}}, {{4}} );", tableName);
 
 					var query = new System.Text.StringBuilder();
 
@@ -596,7 +596,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 							break;
 
 						string[] parts = line.Split(new[] { _Separator }, StringSplitOptions.None);
-						query.AppendFormat(fString, _Number(parts[0]), _Number(parts[1]), _Number(parts[2]), _Number(parts[3]), _Number(parts[4]));
+						query.AppendFormat(formatString, _Number(parts[0]), _Number(parts[1]), _Number(parts[2]), _Number(parts[3]), _Number(parts[4]));
 						query.AppendLine();
 
 						if (query.Length >= _MaxQueryLength)
@@ -613,12 +613,12 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 		{
 			// The caller's buffer is copied and then cleared, so the next rows can be appended
 			// while this batch runs on its own command.
-			var query1 = new System.Text.StringBuilder(query.ToString());
+			var batch = new System.Text.StringBuilder(query.ToString());
 			query.Length = 0;
 
 			using (OracleCommand cmd = conn.CreateCommand())
 			{
-				_ExecuteQuery(cmd, ref query1);
+				_ExecuteQuery(cmd, ref batch);
 			}
 		}
 
@@ -662,7 +662,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 				{
 					// ID is left out of this insert, unlike UploadBLOB, so parts[0] is skipped and
 					// the column gets whatever value the schema gives it.
-					string fString = "INSERT INTO BLOB_DATA (OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE) VALUES({0}, {1}, {2}, :p{3});";
+					string formatString = "INSERT INTO BLOB_DATA (OBJECTS_ID, TAGID, OBJECTS_USER_ID, VALUE) VALUES({0}, {1}, {2}, :p{3});";
 
 					var query = new System.Text.StringBuilder();
 
@@ -683,7 +683,7 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 								break;
 
 							string[] parts = line.Split(new[] { _Separator }, StringSplitOptions.None);
-							query.AppendFormat(fString, _Number(parts[1]), _Number(parts[2]), _Number(parts[3]), idx);
+							query.AppendFormat(formatString, _Number(parts[1]), _Number(parts[2]), _Number(parts[3]), idx);
 							byte[] data = File.ReadAllBytes(Path.Combine(_TempPath, parts[4].Replace(@"\\", @"\")));
 
 							var p1 = new OracleParameter(string.Format(":p{0}", idx), OracleDbType.Blob, data.Length);

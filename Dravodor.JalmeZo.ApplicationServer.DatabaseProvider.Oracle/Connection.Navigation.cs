@@ -119,12 +119,12 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                     tempOIDs = new OID[objectsLeft];
                 }
                 Array.Copy(objectOIDs, i, tempOIDs, 0, objectsLeft);
-                foreach (KeyValuePair<OID, Dictionary<TPropertyTag, List<OID>>> _pair
+                foreach (KeyValuePair<OID, Dictionary<TPropertyTag, List<OID>>> pair
                     in _DoInternalCollectObjects(tempOIDs, containerTags, collectParent, includeTags))
                 {
                     // Results of a later batch replace those of an earlier batch for the same key.
                     // A key repeats only if the same OID appears in two batches.
-                    finalResult[_pair.Key] = _pair.Value;
+                    finalResult[pair.Key] = pair.Value;
                 }
                 i += objectsLeft;
             }

@@ -206,17 +206,17 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                         // again, including values from earlier cursors and batches, because
                         // objectProperties is shared across all of them. Filling has to tolerate
                         // being repeated for the same object and tag.
-                        foreach (KeyValuePair<int, Dictionary<int, List<object>>> property1 in objectProperties)
+                        foreach (KeyValuePair<int, Dictionary<int, List<object>>> objectProperty in objectProperties)
                         {
-                            foreach (KeyValuePair<int, List<object>> property2 in property1.Value)
+                            foreach (KeyValuePair<int, List<object>> tagValues in objectProperty.Value)
                             {
                                 // These lookups use the indexer, so they throw if a row comes back
                                 // for an object or tag that was not queried. That cannot happen
                                 // while the queries only ask for IDs and tags registered in
                                 // objectIndexes and objectOnTagIndexes.
-                                List<int> objectIndexesList = objectIndexes[property1.Key];
-                                List<int> tagIndexesList = objectOnTagIndexes[property1.Key][property2.Key];
-                                _FillObjectProperties(objectIndexesList, tagIndexesList, property2.Key, fillObjectPropertiesSiteComplex, property2.Value, ref result);
+                                List<int> objectIndexesList = objectIndexes[objectProperty.Key];
+                                List<int> tagIndexesList = objectOnTagIndexes[objectProperty.Key][tagValues.Key];
+                                _FillObjectProperties(objectIndexesList, tagIndexesList, tagValues.Key, fillObjectPropertiesSiteComplex, tagValues.Value, ref result);
                             }
                         }
                     }
@@ -610,13 +610,13 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                         actionsOnTag = new Dictionary<DS.TPropertyTag, Dictionary<DS.OID, object>>(PropertyTag.EqualityComparer.Instance);
                         moveMapping.Add(destinationParentObjects[index], actionsOnTag);
                     }
-                    Dictionary<DS.OID, object> objects1;
-                    if (!actionsOnTag.TryGetValue(destinationContainerTags[index], out objects1))
+                    Dictionary<DS.OID, object> movedObjects;
+                    if (!actionsOnTag.TryGetValue(destinationContainerTags[index], out movedObjects))
                     {
-                        objects1 = new Dictionary<DS.OID, object>(OID.EqualityComparer.Instance);
-                        actionsOnTag.Add(destinationContainerTags[index], objects1);
+                        movedObjects = new Dictionary<DS.OID, object>(OID.EqualityComparer.Instance);
+                        actionsOnTag.Add(destinationContainerTags[index], movedObjects);
                     }
-                    objects1[moveObjects[index1]] = null;
+                    movedObjects[moveObjects[index1]] = null;
                 }
                 if (objectsIDsToDelete.Count != 0)
                 {
@@ -629,18 +629,18 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             List<DS.OID> queryObjects = new List<DS.OID>();
             List<DS.TPropertyTag[]> tags = new List<DS.TPropertyTag[]>();
             List<DS.OID[][]> allOIDs = new List<DS.OID[][]>();
-            foreach (KeyValuePair<DS.OID, Dictionary<DS.TPropertyTag, Dictionary<DS.OID, object>>> mapping1 in moveMapping)
+            foreach (KeyValuePair<DS.OID, Dictionary<DS.TPropertyTag, Dictionary<DS.OID, object>>> destinationMapping in moveMapping)
             {
-                queryObjects.Add(mapping1.Key);
-                List<DS.TPropertyTag> tags1 = new List<DS.TPropertyTag>();
-                List<DS.OID[]> objects1 = new List<DS.OID[]>();
-                foreach (KeyValuePair<DS.TPropertyTag, Dictionary<DS.OID, object>> mapping2 in mapping1.Value)
+                queryObjects.Add(destinationMapping.Key);
+                List<DS.TPropertyTag> destinationTags = new List<DS.TPropertyTag>();
+                List<DS.OID[]> destinationObjects = new List<DS.OID[]>();
+                foreach (KeyValuePair<DS.TPropertyTag, Dictionary<DS.OID, object>> tagMapping in destinationMapping.Value)
                 {
-                    tags1.Add(mapping2.Key);
-                    objects1.Add(Sets.GetKeyArray(mapping2.Value));
+                    destinationTags.Add(tagMapping.Key);
+                    destinationObjects.Add(Sets.GetKeyArray(tagMapping.Value));
                 }
-                tags.Add(tags1.ToArray());
-                allOIDs.Add(objects1.ToArray());
+                tags.Add(destinationTags.ToArray());
+                allOIDs.Add(destinationObjects.ToArray());
             }
             if (queryObjects.Count != 0)
             {

@@ -92,9 +92,9 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle {
 				// because the outer one is disposed when this block ends.
 				if (Settings.AnalyzeTablesEnabled) {
 					MonitoredThreadPoolLocalized.QueueUserWorkItem((parameters => {
-						using(var dataManagement2 = new Management(this._ConnectionString)) {
+						using(var analyzeManagement = new Management(this._ConnectionString)) {
 							// updates statistic for use query with fastest plan
-							dataManagement2.Analyze();
+							analyzeManagement.Analyze();
 						}
 					}), "Oracle DB provider -> ValidateDatabaseSchema");
 				}

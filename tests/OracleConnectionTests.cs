@@ -14,7 +14,7 @@ using Transactions = Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Transac
 namespace Backend.Tests
 {
     /// <summary>
-    /// Each provider job through the connection the host gets from Provider.CreateConnection; the
+    /// What the provider does through the connection the host gets from Provider.CreateConnection; the
     /// ODP.NET stand-in answers no rows, so the statements sent are what is checked.
     /// </summary>
     public sealed class OracleConnectionTests : IDisposable

@@ -66,22 +66,22 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle.Schema
 
             TemplateName = tokens[0].Trim();
 
-            var x = tokens[1].Trim();
-            x = x.Substring(0, x.Length - 1).TrimEnd();
+            var argumentList = tokens[1].Trim();
+            argumentList = argumentList.Substring(0, argumentList.Length - 1).TrimEnd();
             // Split always gives at least one element, so this check never fires; "name()" yields
             // one empty argument.
-            TemplateArguments = x.Split(",".ToCharArray());
+            TemplateArguments = argumentList.Split(",".ToCharArray());
             if (TemplateArguments.Length == 0)
                 throw new ApplicationException(String.Format("SQL шаблон '{0}' задан без аргументов.", TemplateName));
             for (int p = 0; p < TemplateArguments.Length; p++)
                 TemplateArguments[p] = TemplateArguments[p].Trim();
         }
 
-        public static String Process(String x)
+        public static String Process(String script)
         {
-            var resultBuilder = new StringBuilder(x.Length);
+            var resultBuilder = new StringBuilder(script.Length);
 
-            using (TextReader tr = new StringReader(x))
+            using (TextReader tr = new StringReader(script))
             {
                 Int32 LineNumber = 0;
                 var dict = new Hashtable();                             // Словарь template'ов.

@@ -323,13 +323,13 @@ namespace Dravodor.DatabaseConverter.Scripts.MSSQL.Export
 
             int count = 0;
 
-            using (SqlCommand count_command = connection.CreateCommand())
+            using (SqlCommand countCommand = connection.CreateCommand())
             {
-                count_command.CommandText = _GetCountQuery(tableName);
-                count_command.CommandTimeout = this._CommandTimeout;
+                countCommand.CommandText = _GetCountQuery(tableName);
+                countCommand.CommandTimeout = this._CommandTimeout;
                 // The total is read before the export, so progress messages compare against a
                 // count that rows added in between are not in.
-                count = Convert.ToInt32(count_command.ExecuteScalar());
+                count = Convert.ToInt32(countCommand.ExecuteScalar());
             }
 
             _Log.Log(string.Format(Resource.StartingExportTable, tableName));

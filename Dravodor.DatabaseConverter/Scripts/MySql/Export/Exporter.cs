@@ -65,15 +65,15 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Export
       {
          bool hasCategoryIdColumn = false;
 
-         using (MySqlConnection s = new MySqlConnection(_ConnectionString))
+         using (MySqlConnection connection = new MySqlConnection(_ConnectionString))
          {
-            s.Open();
+            connection.Open();
 
             var sql = @"SELECT count(*) FROM information_schema.COLUMNS WHERE TABLE_SCHEMA = @schema AND TABLE_NAME = 'OBJECTS' AND COLUMN_NAME = 'CATEGORY_ID'";
 
-            using (MySqlCommand cmd = new MySqlCommand(sql, s))
+            using (MySqlCommand cmd = new MySqlCommand(sql, connection))
             {
-               cmd.Parameters.AddWithValue("@schema", s.Database);
+               cmd.Parameters.AddWithValue("@schema", connection.Database);
                // COUNT(*) comes back from MySQL as a 64-bit integer, which is why it is unboxed to
                // long.
                hasCategoryIdColumn = (long)cmd.ExecuteScalar() != 0;
@@ -172,10 +172,10 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Export
          while (true)
             try
             {
-               using (MySqlConnection s = new MySqlConnection(_ConnectionString))
+               using (MySqlConnection connection = new MySqlConnection(_ConnectionString))
                {
-                  s.Open();
-                  _ExecuteCommand(s, commandText, queryFile, tableName);
+                  connection.Open();
+                  _ExecuteCommand(connection, commandText, queryFile, tableName);
                }
                break;
             }
@@ -229,13 +229,13 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Export
 
          // Вычисляем число записей
          int recordCount = 0;
-         using (MySqlCommand ccmd = connection.CreateCommand())
+         using (MySqlCommand countCommand = connection.CreateCommand())
          {
             // The table name is concatenated into the SQL without quoting, so it must be a plain
             // identifier.
-            ccmd.CommandText = _GetCountQuery(tableName);
-            ccmd.CommandTimeout = _CommandTimeout;
-            recordCount = Convert.ToInt32(ccmd.ExecuteScalar());
+            countCommand.CommandText = _GetCountQuery(tableName);
+            countCommand.CommandTimeout = _CommandTimeout;
+            recordCount = Convert.ToInt32(countCommand.ExecuteScalar());
          }
          
          _Log.Log(string.Format(Resource.StartingExportTable, tableName));

@@ -128,11 +128,11 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
             // The server rejects a connection to a database that does not exist yet, so CREATE
             // DATABASE is issued on a connection with no default database.
             var builder = new MySqlConnectionStringBuilder(_ConnectionString) { Database = string.Empty };
-            using (var s = new MySqlConnection(builder.ConnectionString))
+            using (var connection = new MySqlConnection(builder.ConnectionString))
             {
-               s.Open();
+               connection.Open();
 
-               using (var cmd = s.CreateCommand())
+               using (var cmd = connection.CreateCommand())
                {
                   // Backticks in the name are doubled, so a name such as a`b becomes `a``b` and
                   // cannot end the quoted identifier early.
@@ -247,9 +247,9 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
             connString = this._ConnectionString + "; Allow User Variables=True;";
          }
 
-         using (MySqlConnection s = new MySqlConnection(connString))
+         using (MySqlConnection connection = new MySqlConnection(connString))
          {
-            s.Open();
+            connection.Open();
 
             StringBuilder sqlInsert = new StringBuilder();
             sqlInsert.Append("SET FOREIGN_KEY_CHECKS = 0;");
@@ -268,7 +268,7 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
             sqlInsert.Append("SET FOREIGN_KEY_CHECKS = 1;");
             sqlInsert.AppendLine();
 
-            _ExecuteQuery(s, ref sqlInsert);
+            _ExecuteQuery(connection, ref sqlInsert);
          }
       }
 
@@ -301,9 +301,9 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
          int resultRecordsCount = 0;
          int blockLoggingCounter = 0;
 
-         using (var s = new MySqlConnection(_ConnectionString))
+         using (var connection = new MySqlConnection(_ConnectionString))
          {
-            s.Open();
+            connection.Open();
 
             using (var sr = new StreamReader(filePath))
             {
@@ -311,7 +311,7 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
                StringBuilder sqlInsert = new StringBuilder();
                int parameterIndex = 0;
 
-               MySqlCommand cmd = s.CreateCommand();
+               MySqlCommand cmd = connection.CreateCommand();
                cmd.CommandTimeout = 30000;
                try
                {
@@ -371,7 +371,7 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
                         _ExecuteQuery(cmd, ref sqlInsert);
 
                         cmd.Dispose();
-                        cmd = s.CreateCommand();
+                        cmd = connection.CreateCommand();
                         cmd.CommandTimeout = 30000;
                      }
 
@@ -454,11 +454,11 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
             int resultRecordsCount = 0;
             int blockLoggingCounter = 0;
 
-            using (MySqlConnection s = new MySqlConnection(_ConnectionString))
+            using (MySqlConnection connection = new MySqlConnection(_ConnectionString))
             {
-               s.Open();
+               connection.Open();
                // The root object's ID 0 is kept as given instead of being taken as "next value".
-               using (var mode = new MySqlCommand("SET SESSION sql_mode = CONCAT(@@sql_mode, ',NO_AUTO_VALUE_ON_ZERO')", s))
+               using (var mode = new MySqlCommand("SET SESSION sql_mode = CONCAT(@@sql_mode, ',NO_AUTO_VALUE_ON_ZERO')", connection))
                {
                   mode.ExecuteNonQuery();
                }
@@ -469,7 +469,7 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
                   StringBuilder sqlInsert = new StringBuilder();
                   int parameterIndex = 0;
 
-                  MySqlCommand cmd = s.CreateCommand();
+                  MySqlCommand cmd = connection.CreateCommand();
                   try
                   {
                      while (true)
@@ -517,7 +517,7 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
                            _ExecuteQuery(cmd, ref sqlInsert);
 
                            cmd.Dispose();
-                           cmd = s.CreateCommand();
+                           cmd = connection.CreateCommand();
                         }
 
                         resultRecordsCount++;
@@ -550,9 +550,9 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
          else
          {
             // Обычная пересылка
-            using (MySqlConnection s = new MySqlConnection(_ConnectionString))
+            using (MySqlConnection connection = new MySqlConnection(_ConnectionString))
             {
-               s.Open();
+               connection.Open();
 
                StringBuilder sqlInsert = new StringBuilder();
                //Устранение ошибки импорта объектов из-за внешнего ключа в MySQL
@@ -572,7 +572,7 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
                sqlInsert.AppendLine();
                sqlInsert.Append("SET FOREIGN_KEY_CHECKS = 1;");
                sqlInsert.AppendLine();
-               _ExecuteQuery(s, ref sqlInsert);
+               _ExecuteQuery(connection, ref sqlInsert);
             }
          }
       }
@@ -591,9 +591,9 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
          _Log.Log(message);
          _Progress.Description = message;
 
-         using (MySqlConnection s = new MySqlConnection(_ConnectionString))
+         using (MySqlConnection connection = new MySqlConnection(_ConnectionString))
          {
-            s.Open();
+            connection.Open();
 
             StringBuilder sqlInsert = new StringBuilder();
             sqlInsert.Append("SET FOREIGN_KEY_CHECKS = 0;");
@@ -606,7 +606,7 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
             sqlInsert.AppendLine();
             sqlInsert.Append("SET FOREIGN_KEY_CHECKS = 1;");
             sqlInsert.AppendLine();
-            _ExecuteQuery(s, ref sqlInsert);
+            _ExecuteQuery(connection, ref sqlInsert);
          }
       }
 
@@ -629,9 +629,9 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
          _Log.Log(message);
          _Progress.Description = message;
 
-         using (MySqlConnection s = new MySqlConnection(_ConnectionString))
+         using (MySqlConnection connection = new MySqlConnection(_ConnectionString))
          {
-            s.Open();
+            connection.Open();
 
             StringBuilder sqlInsert = new StringBuilder();
             sqlInsert.Append("SET FOREIGN_KEY_CHECKS = 0;");
@@ -644,7 +644,7 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
             sqlInsert.AppendLine();
             sqlInsert.Append("SET FOREIGN_KEY_CHECKS = 1;");
             sqlInsert.AppendLine();
-            _ExecuteQuery(s, ref sqlInsert);
+            _ExecuteQuery(connection, ref sqlInsert);
          }
       }
 
@@ -672,9 +672,9 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
          _Progress.Description = message;
 
 
-         using (MySqlConnection s = new MySqlConnection(_ConnectionString))
+         using (MySqlConnection connection = new MySqlConnection(_ConnectionString))
          {
-            s.Open();
+            connection.Open();
 
             StringBuilder sqlInsert = new StringBuilder();
             sqlInsert.Append("SET FOREIGN_KEY_CHECKS = 0;");
@@ -687,7 +687,7 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
             sqlInsert.Append("commit;");
             sqlInsert.Append("SET FOREIGN_KEY_CHECKS = 1;");
             sqlInsert.AppendLine();
-            _ExecuteQuery(s, ref sqlInsert);
+            _ExecuteQuery(connection, ref sqlInsert);
          }
       }
 
@@ -756,9 +756,9 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
          int resultRecordsCount = 0;
          int blockLoggingCounter = 0;
 
-         using (MySqlConnection s = new MySqlConnection(_ConnectionString))
+         using (MySqlConnection connection = new MySqlConnection(_ConnectionString))
          {
-            s.Open();
+            connection.Open();
 
             using (var sr = new StreamReader(filePath))
             {
@@ -766,7 +766,7 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
                StringBuilder sqlInsert = new StringBuilder();
                int parameterIndex = 0;
 
-               MySqlCommand cmd = s.CreateCommand();
+               MySqlCommand cmd = connection.CreateCommand();
                cmd.CommandTimeout = 30000;
                try
                {
@@ -812,7 +812,7 @@ namespace Dravodor.DatabaseConverter.Scripts.MySql.Import
                         _ExecuteQuery(cmd, ref sqlInsert);
 
                         cmd.Dispose();
-                        cmd = s.CreateCommand();
+                        cmd = connection.CreateCommand();
                         cmd.CommandTimeout = 30000;
                      }
 

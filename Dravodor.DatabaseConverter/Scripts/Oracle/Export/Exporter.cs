@@ -36,14 +36,14 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Export
 			string password = null;
 			string dataSource = null;
 
-			string[] str = connectionString.Split(new[] { ';' });
-			foreach (string ts in str)
+			string[] connectionStringParams = connectionString.Split(new[] { ';' });
+			foreach (string connectionStringParam in connectionStringParams)
 			{
-				string[] subStr = ts.Split(new[] { '=' }, 2);
-				if (subStr.Length == 2)
+				string[] connectionStringParamParts = connectionStringParam.Split(new[] { '=' }, 2);
+				if (connectionStringParamParts.Length == 2)
 				{
-					string key = subStr[0].Trim();
-					string value = subStr[1].Trim();
+					string key = connectionStringParamParts[0].Trim();
+					string value = connectionStringParamParts[1].Trim();
 					switch (key.Replace(" ", string.Empty).ToUpper())
 					{
 						case "USERID":

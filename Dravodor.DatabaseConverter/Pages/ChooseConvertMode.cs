@@ -59,7 +59,7 @@ namespace Dravodor.DatabaseConverter.Pages
             {
                 _Wizard.SetSequence(this,
                    new Load.ChooseFolderPath(),
-                   new Load.ChooseSourceDB(),
+                   new Load.ChooseDestinationDB(),
                    new Load.ProgressPage(),
                    new Load.FinishPage());
             }

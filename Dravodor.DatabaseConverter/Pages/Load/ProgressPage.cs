@@ -64,7 +64,7 @@ namespace Dravodor.DatabaseConverter.Pages.Load
             // Both pages are earlier steps of the same wizard; the casts assume they are present
             // and of these types.
             var pathPage = (ChooseFolderPath)GetPreviousPage(typeof(ChooseFolderPath));
-            var dbPage = (ChooseSourceDB)GetPreviousPage(typeof(ChooseSourceDB));
+            var dbPage = (ChooseDestinationDB)GetPreviousPage(typeof(ChooseDestinationDB));
 
             string dataPath = pathPage.LoadPath;
             string connectionString = dbPage.DestinationConnectionString;

@@ -6,7 +6,7 @@ namespace Dravodor.DatabaseConverter.Pages.Load
     /// Chooses the type and the connection string of the database the folder is loaded into.
     /// </summary>
     [Browsable(false), ToolboxItem(false)]
-    public class ChooseSourceDB : Upload.ChooseSourceDB
+    public class ChooseDestinationDB : Upload.ChooseSourceDB
     {
         public string DestinationConnectionString
         {

@@ -35,22 +35,22 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
       {
         // Read first tries the property values already available in memory, so small values need
         // no BLOB locator or cursor.
-        var _results = GetObjectProperties(new DS.OID[] { objectOID }, new UserPropertyTag[][] { new UserPropertyTag[] { userPropertyTag } });
+        var results = GetObjectProperties(new DS.OID[] { objectOID }, new UserPropertyTag[][] { new UserPropertyTag[] { userPropertyTag } });
 
         if (
-            (_results[0] != null) &&
-            (PropertyTag.Equals(_results[0][0].PropertyTag, userPropertyTag.Tag)))
+            (results[0] != null) &&
+            (PropertyTag.Equals(results[0][0].PropertyTag, userPropertyTag.Tag)))
         {
           if (stream == null)
           {
             // With no caller stream, a MemoryStream is wrapped directly around the returned bytes.
-            stream = new MemoryStream(_results[0][0].Value.GetbinVal());
+            stream = new MemoryStream(results[0][0].Value.GetbinVal());
           }
           else
           {
             // With a caller stream, the bytes are written at that stream's current position and
             // the stream is not rewound.
-            stream.Write(_results[0][0].Value.GetbinVal(), 0, _results[0][0].Value.GetbinVal().Length);
+            stream.Write(results[0][0].Value.GetbinVal(), 0, results[0][0].Value.GetbinVal().Length);
           }
           return;
         }
@@ -69,36 +69,36 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
 
       // The results come back in request order, so index 0 is the user's id and index 1 is the
       // object's id.
-      int[] _OIDIDs = GetOIDIDs(new DS.OID[] { userPropertyTag.UserOID, objectOID });
+      int[] oidIDs = GetOIDIDs(new DS.OID[] { userPropertyTag.UserOID, objectOID });
 
-      using (OracleCommand _OracleCommand = _DatabaseConnection.CreateCommand())
+      using (OracleCommand command = _DatabaseConnection.CreateCommand())
       {
-        _OracleCommand.CommandText = "BEGIN :Cursor := JalmeZo.UpdateObjectPropertyBLOB(:OID, :TagID, :UserOIDID, :CreatePropertyIfNotExist); END;";
+        command.CommandText = "BEGIN :Cursor := JalmeZo.UpdateObjectPropertyBLOB(:OID, :TagID, :UserOIDID, :CreatePropertyIfNotExist); END;";
 
         // ODP.NET binds parameters by position unless BindByName is set, so the order of these Add
         // calls must match the placeholder order in the PL/SQL text.
-        _OracleCommand.Parameters.Add(":Cursor", OracleDbType.RefCursor, ParameterDirection.Output);
-        _OracleCommand.Parameters.Add(":OIDID", OracleDbType.Char, _OIDIDs[1], ParameterDirection.Input);
-        _OracleCommand.Parameters.Add(":TagID", OracleDbType.Int32, PropertyTag.ToInt32(userPropertyTag.Tag), ParameterDirection.Input);
-        _OracleCommand.Parameters.Add(":UserOIDID", OracleDbType.Int32, _OIDIDs[0], ParameterDirection.Input);
-        _OracleCommand.Parameters.Add(":CreatePropertyIfNotExist", OracleDbType.Int32, createPropertyIfNotSet ? 1 : 0, ParameterDirection.Input);
+        command.Parameters.Add(":Cursor", OracleDbType.RefCursor, ParameterDirection.Output);
+        command.Parameters.Add(":OIDID", OracleDbType.Char, oidIDs[1], ParameterDirection.Input);
+        command.Parameters.Add(":TagID", OracleDbType.Int32, PropertyTag.ToInt32(userPropertyTag.Tag), ParameterDirection.Input);
+        command.Parameters.Add(":UserOIDID", OracleDbType.Int32, oidIDs[0], ParameterDirection.Input);
+        command.Parameters.Add(":CreatePropertyIfNotExist", OracleDbType.Int32, createPropertyIfNotSet ? 1 : 0, ParameterDirection.Input);
 
-        PrepareCommand(_OracleCommand);
+        PrepareCommand(command);
 
-        using (OracleDataReader _OracleDataReader = _OracleCommand.ExecuteReader())
+        using (OracleDataReader reader = command.ExecuteReader())
         {
           // No row back means the property cannot be given a BLOB for this object.
-          if (!_OracleDataReader.Read())
+          if (!reader.Read())
           {
             throw new ArgumentException(Resource.NotSupportedProperty);
           }
 
-          OracleBlob blobFetch = _OracleDataReader.GetOracleBlob(0);
+          OracleBlob blobFetch = reader.GetOracleBlob(0);
           // A zero in column 2 is passed on as the newOne flag of the returned stream.
-          bool newOne = _OracleDataReader.GetOracleDecimal(2).IsZero;
+          bool newOne = reader.GetOracleDecimal(2).IsZero;
 
           // Exactly one row is expected, and a second row is reported as a duplicated property.
-          if (_OracleDataReader.Read())
+          if (reader.Read())
           {
             throw new ApplicationException(Resource.DoubleProperty);
           }
@@ -140,28 +140,28 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
     {
       // The command is not disposed here because StreamEnumerable takes it over and runs it when
       // enumerated.
-      OracleCommand _OracleCommand = _DatabaseConnection.CreateCommand();
+      OracleCommand command = _DatabaseConnection.CreateCommand();
 
-      _OracleCommand.CommandText = "BEGIN :Cursor := JalmeZo.UpdateObjectPropertiesBLOB(:OIDs, :TagID, :UserOIDID, :CreatePropertyIfNotExist); END;";
+      command.CommandText = "BEGIN :Cursor := JalmeZo.UpdateObjectPropertiesBLOB(:OIDs, :TagID, :UserOIDID, :CreatePropertyIfNotExist); END;";
 
-      _OracleCommand.Parameters.Add(":Cursor", OracleDbType.RefCursor, ParameterDirection.Output);
+      command.Parameters.Add(":Cursor", OracleDbType.RefCursor, ParameterDirection.Output);
 
-      var _objectOIDsArray = OID.ToCharArrays(objectOIDs);
+      var objectOIDsArray = OID.ToCharArrays(objectOIDs);
 
-      var _oidsParameter = _OracleCommand.Parameters.Add(":OIDs", OracleDbType.Char, _objectOIDsArray, ParameterDirection.Input);
+      var oidsParameter = command.Parameters.Add(":OIDs", OracleDbType.Char, objectOIDsArray, ParameterDirection.Input);
 
       // Passing the ids as an associative array lets one call cover every object, and Size must
       // equal the element count.
-      _oidsParameter.CollectionType = OracleCollectionType.PLSQLAssociativeArray;
-      _oidsParameter.Size = _objectOIDsArray.Length;
+      oidsParameter.CollectionType = OracleCollectionType.PLSQLAssociativeArray;
+      oidsParameter.Size = objectOIDsArray.Length;
 
-      _OracleCommand.Parameters.Add(":TagID", OracleDbType.Int32, PropertyTag.ToInt32(userPropertyTag.Tag), ParameterDirection.Input);
-      _OracleCommand.Parameters.Add(":UserOIDID", OracleDbType.Int32, GetOIDIDs(new DS.OID[] { userPropertyTag.UserOID })[0], ParameterDirection.Input);
-      _OracleCommand.Parameters.Add(":CreatePropertyIfNotExist", OracleDbType.Int32, createPropertyIfNotSet ? 1 : 0, ParameterDirection.Input);
+      command.Parameters.Add(":TagID", OracleDbType.Int32, PropertyTag.ToInt32(userPropertyTag.Tag), ParameterDirection.Input);
+      command.Parameters.Add(":UserOIDID", OracleDbType.Int32, GetOIDIDs(new DS.OID[] { userPropertyTag.UserOID })[0], ParameterDirection.Input);
+      command.Parameters.Add(":CreatePropertyIfNotExist", OracleDbType.Int32, createPropertyIfNotSet ? 1 : 0, ParameterDirection.Input);
 
-      PrepareCommand(_OracleCommand);
+      PrepareCommand(command);
 
-      return new StreamEnumerable(_OracleCommand);
+      return new StreamEnumerable(command);
     }
 
     public IEnumerable<Stream> UpdateBinaryStreams(DS.OID[] objectOIDs,
@@ -175,19 +175,19 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
           break;
         case BinaryStreamAccessMode.Read:
           //AddExpansion optimization.
-          DS.ObjectProperty[][] _results = GetObjectProperties(objectOIDs, new UserPropertyTag[] { userPropertyTag });
-          var _streams = new Dictionary<DS.OID, Stream>(OID.EqualityComparer.Instance);
-          var _OIDsToFurtherProcessing = new List<DS.OID>(objectOIDs.Length);
-          for (int index = 0; index < _results.Length; index++)
+          DS.ObjectProperty[][] results = GetObjectProperties(objectOIDs, new UserPropertyTag[] { userPropertyTag });
+          var streams = new Dictionary<DS.OID, Stream>(OID.EqualityComparer.Instance);
+          var oidsToFurtherProcessing = new List<DS.OID>(objectOIDs.Length);
+          for (int index = 0; index < results.Length; index++)
           {
             // An error-typed result with this specific code sends the object to the database path
             // instead of the in-memory one.
             if (
-              (_results[index] != null) &&
-              (_results[index][0].PropertyTag.Type == PropertyType.Error) &&
-              (_results[index][0].Value.GetlErr() == -2147220731))
+              (results[index] != null) &&
+              (results[index][0].PropertyTag.Type == PropertyType.Error) &&
+              (results[index][0].Value.GetlErr() == -2147220731))
             {
-              _OIDsToFurtherProcessing.Add(objectOIDs[index]);
+              oidsToFurtherProcessing.Add(objectOIDs[index]);
             }
             else
             {
@@ -195,10 +195,10 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
               {
                 // Dictionary.Add throws on a repeated OID, which turns duplicates into an argument
                 // error. A result whose tag type differs maps to a null stream.
-                _streams.Add(objectOIDs[index], (
-                  (_results[index] != null) &&
-                  (_results[index][0].PropertyTag.Type == userPropertyTag.Tag.Type)) ?
-                  new MemoryStream(_results[index][0].Value.GetbinVal()) : null);
+                streams.Add(objectOIDs[index], (
+                  (results[index] != null) &&
+                  (results[index][0].PropertyTag.Type == userPropertyTag.Tag.Type)) ?
+                  new MemoryStream(results[index][0].Value.GetbinVal()) : null);
               }
               catch (ArgumentException)
               {
@@ -207,17 +207,17 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
             }
           }
 
-          if (_OIDsToFurtherProcessing.Count > 0)
+          if (oidsToFurtherProcessing.Count > 0)
           {
             // This relies on the enumeration yielding one stream per id in the order the ids were
             // passed.
-            var _streamsFound = _InternalUpdateBinaryStreams(_OIDsToFurtherProcessing.ToArray(), userPropertyTag, false).GetEnumerator();
-            for (int index = 0; index < _OIDsToFurtherProcessing.Count; index++)
+            var streamsFound = _InternalUpdateBinaryStreams(oidsToFurtherProcessing.ToArray(), userPropertyTag, false).GetEnumerator();
+            for (int index = 0; index < oidsToFurtherProcessing.Count; index++)
             {
-              _streamsFound.MoveNext();
+              streamsFound.MoveNext();
               try
               {
-                _streams.Add(_OIDsToFurtherProcessing[index], _streamsFound.Current);
+                streams.Add(oidsToFurtherProcessing[index], streamsFound.Current);
               }
               catch (ArgumentException)
               {
@@ -228,7 +228,7 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
 
           // The OID list and the map are passed together so each stream can be paired with its
           // requested object.
-          return new StreamOnObjectEnumerable(objectOIDs, _streams);
+          return new StreamOnObjectEnumerable(objectOIDs, streams);
         default:
           break;
       }
@@ -264,53 +264,53 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
         UserProperty.Validate(userPropertiesArray, true);
       }
 
-      int _callObjectsCount = objectOIDs.Length;
-      int _callObjectsBulkSize = Math.Min(_WritePropertiesBulkSize, _callObjectsCount);
+      int callObjectsCount = objectOIDs.Length;
+      int callObjectsBulkSize = Math.Min(_WritePropertiesBulkSize, callObjectsCount);
 
       // When everything fits in one batch, a single call is made with the caller's own arrays.
-      if (_callObjectsCount <= _WritePropertiesBulkSize)
+      if (callObjectsCount <= _WritePropertiesBulkSize)
       {
         return _WriteObjectProperties(objectOIDs, userPropertiesArray, createObjectIfNotExist);
       }
-      DS.OID[] _callObjectOIDs = new DS.OID[_callObjectsBulkSize];
-      UserProperty[][] _callUserPropertiesArray = null;
+      DS.OID[] callObjectOIDs = new DS.OID[callObjectsBulkSize];
+      UserProperty[][] callUserPropertiesArray = null;
       if (userPropertiesArray != null)
       {
-        _callUserPropertiesArray = new UserProperty[_callObjectsBulkSize][];
+        callUserPropertiesArray = new UserProperty[callObjectsBulkSize][];
       }
 
-      List<ObjectModificationResult> _results = new List<ObjectModificationResult>();
+      List<ObjectModificationResult> results = new List<ObjectModificationResult>();
 
-      for (int index = 0; index < _callObjectsCount; )
+      for (int index = 0; index < callObjectsCount; )
       {
         // Only the last batch can be shorter. For example, with a bulk size of 100 and 250
         // objects, the batches are 100, 100 and 50.
-        _callObjectsBulkSize = Math.Min(_callObjectsCount - index, _callObjectsBulkSize);
+        callObjectsBulkSize = Math.Min(callObjectsCount - index, callObjectsBulkSize);
         // The buffers are reused across full batches and reallocated only when the size shrinks,
         // so each call sees exactly that batch's length.
-        if (_callObjectOIDs.Length != _callObjectsBulkSize)
+        if (callObjectOIDs.Length != callObjectsBulkSize)
         {
-          _callObjectOIDs = new DS.OID[_callObjectsBulkSize];
+          callObjectOIDs = new DS.OID[callObjectsBulkSize];
           if (userPropertiesArray != null)
           {
-            _callUserPropertiesArray = new UserProperty[_callObjectsBulkSize][];
+            callUserPropertiesArray = new UserProperty[callObjectsBulkSize][];
           }
         }
 
-        Array.Copy(objectOIDs, index, _callObjectOIDs, 0, _callObjectsBulkSize);
+        Array.Copy(objectOIDs, index, callObjectOIDs, 0, callObjectsBulkSize);
         if (userPropertiesArray != null)
         {
-          Array.Copy(userPropertiesArray, index, _callUserPropertiesArray, 0, _callObjectsBulkSize);
+          Array.Copy(userPropertiesArray, index, callUserPropertiesArray, 0, callObjectsBulkSize);
         }
 
-        ObjectModificationResult[] _returnedValues = _WriteObjectProperties(_callObjectOIDs, _callUserPropertiesArray, createObjectIfNotExist);
+        ObjectModificationResult[] returnedValues = _WriteObjectProperties(callObjectOIDs, callUserPropertiesArray, createObjectIfNotExist);
         // Results are appended in batch order, which keeps them aligned with objectOIDs.
-        _results.AddRange(_returnedValues);
+        results.AddRange(returnedValues);
 
-        index += _callObjectsBulkSize;
+        index += callObjectsBulkSize;
       }
 
-      return _results.ToArray();
+      return results.ToArray();
     }
     #endregion
   }

@@ -73,7 +73,7 @@ namespace Dravodor.DatabaseConverter.Pages.Load
 
             // One logger serves the whole run and is disposed after the importer, since each
             // importer is disposed inside this block.
-            using (var _Logger = new Logger())
+            using (var logger = new Logger())
             {
                 // Undefined or any other value matches no case, so the method returns without
                 // importing and without the finished message.
@@ -81,7 +81,7 @@ namespace Dravodor.DatabaseConverter.Pages.Load
                 {
                     case DatabaseType.MSSQL:
                         actionProgressNotificatable.Description = Resource.ImportStartedText;
-                        using (Scripts.MSSQL.Import.Importer importer = new Scripts.MSSQL.Import.Importer(connectionString, dataPath, _Logger, actionProgressNotificatable, _MainForm))
+                        using (Scripts.MSSQL.Import.Importer importer = new Scripts.MSSQL.Import.Importer(connectionString, dataPath, logger, actionProgressNotificatable, _MainForm))
                         {
                             _Import(actionProgressNotificatable, importer, DatabaseType.MSSQL);
                         }
@@ -90,7 +90,7 @@ namespace Dravodor.DatabaseConverter.Pages.Load
                         break;
                     case DatabaseType.MySql:
                         actionProgressNotificatable.Description = Resource.ImportStartedText;
-                        using (Scripts.MySql.Import.Importer importer = new Scripts.MySql.Import.Importer(connectionString, dataPath, _Logger, actionProgressNotificatable, _MainForm))
+                        using (Scripts.MySql.Import.Importer importer = new Scripts.MySql.Import.Importer(connectionString, dataPath, logger, actionProgressNotificatable, _MainForm))
                         {
                             _Import(actionProgressNotificatable, importer, DatabaseType.MySql);
                         }

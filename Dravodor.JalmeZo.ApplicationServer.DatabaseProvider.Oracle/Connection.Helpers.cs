@@ -1009,9 +1009,9 @@ namespace Dravodor.JalmeZo.ApplicationServer.DatabaseProvider.Oracle
                         // Undefined.
                         if (mapInv.TryGetValue(oid, out indexes))
                         {
-                            foreach (int indexy in indexes)
+                            foreach (int oidIndex in indexes)
                             {
-                                retVal[indexy] = id;
+                                retVal[oidIndex] = id;
                             }
                         }
                     }

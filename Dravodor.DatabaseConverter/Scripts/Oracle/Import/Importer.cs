@@ -55,14 +55,14 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 		{
 			// Each "key=value" piece is split at its first '=', so a value may hold '=' but not
 			// ';'.
-			string[] str = connectionString.Split(new[] { ';' });
-			foreach (string ts in str)
+			string[] connectionStringParams = connectionString.Split(new[] { ';' });
+			foreach (string connectionStringParam in connectionStringParams)
 			{
-				string[] subStr = ts.Split(new[] { '=' }, 2);
-				if (subStr.Length == 2)
+				string[] connectionStringParamParts = connectionStringParam.Split(new[] { '=' }, 2);
+				if (connectionStringParamParts.Length == 2)
 				{
-					string key = subStr[0].Trim();
-					string value = subStr[1].Trim();
+					string key = connectionStringParamParts[0].Trim();
+					string value = connectionStringParamParts[1].Trim();
 					// Spaces are removed and case is ignored, so "User Id", "USERID" and "uid" all
 					// match.
 					switch (key.Replace(" ", string.Empty).ToUpper())
@@ -372,10 +372,10 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 							// "0AFF" becomes { 0x0A, 0xFF }.
 							byte[] data = StringToByteArray(parts[1]);
 
-							var p1 = new OracleParameter(string.Format(":p{0}", idx), OracleDbType.Blob, data.Length);
-							p1.Direction = ParameterDirection.Input;
-							p1.Value = data;
-							cmd.Parameters.Add(p1);
+							var blobParameter = new OracleParameter(string.Format(":p{0}", idx), OracleDbType.Blob, data.Length);
+							blobParameter.Direction = ParameterDirection.Input;
+							blobParameter.Value = data;
+							cmd.Parameters.Add(blobParameter);
 							idx++;
 							query.AppendLine();
 							// After a batch runs, its command is disposed and a fresh one is
@@ -437,10 +437,10 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 							// _TempPath.
 							byte[] data = File.ReadAllBytes(Path.Combine(_TempPath, parts[4].Replace(@"\\", @"\")));
 
-							var p1 = new OracleParameter(string.Format(":p{0}", idx), OracleDbType.Blob, data.Length);
-							p1.Direction = ParameterDirection.Input;
-							p1.Value = data;
-							cmd.Parameters.Add(p1);
+							var blobParameter = new OracleParameter(string.Format(":p{0}", idx), OracleDbType.Blob, data.Length);
+							blobParameter.Direction = ParameterDirection.Input;
+							blobParameter.Value = data;
+							cmd.Parameters.Add(blobParameter);
 							idx++;
 							query.AppendLine();
 							// Blob batches are cut after every 4 rows, not by text length, which
@@ -686,10 +686,10 @@ namespace Dravodor.DatabaseConverter.Scripts.Oracle.Import
 							query.AppendFormat(formatString, _Number(parts[1]), _Number(parts[2]), _Number(parts[3]), idx);
 							byte[] data = File.ReadAllBytes(Path.Combine(_TempPath, parts[4].Replace(@"\\", @"\")));
 
-							var p1 = new OracleParameter(string.Format(":p{0}", idx), OracleDbType.Blob, data.Length);
-							p1.Direction = ParameterDirection.Input;
-							p1.Value = data;
-							cmd.Parameters.Add(p1);
+							var blobParameter = new OracleParameter(string.Format(":p{0}", idx), OracleDbType.Blob, data.Length);
+							blobParameter.Direction = ParameterDirection.Input;
+							blobParameter.Value = data;
+							cmd.Parameters.Add(blobParameter);
 							idx++;
 							query.AppendLine();
 							if (idx % 4 == 0)
